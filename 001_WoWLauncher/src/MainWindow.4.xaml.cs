@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+
+namespace WoWLauncher
+{
+    public partial class MainWindow : Window
+    {
+        private static readonly HttpClient SliderHttpV90 = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
+        private static readonly string BfaPathMarkerV124 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LanbeRex", "cata-path.txt");
+        private static readonly string[] LauncherSections = { "inicio", "bugtracker", "tienda", "panel" };
+        /// <summary>
+        /// Order sets lookup precedence when more than one of these executables is present.
+        /// </summary>
+        private static readonly string[] BfaExeNamesV144 = { "WoW Cyberex.exe", "Wow-64.exe", "Wow.exe", "World of Warcraft.exe" };
+        private static readonly string[] CyberexExeNamesV22 = { "Wow.exe", "wow.exe", "Wow-32.exe", "Wow-64.exe", "WoW Cyberex.exe", "World of Warcraft.exe" };
+
+        /// <summary>
+        /// Keys matched case-insensitively, so "Timestamp" and "TIMESTAMP" also count as volatile.
+        /// </summary>
+        private static readonly HashSet<string> _volatileJsonKeysV140 = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
+            "timestamp","time","server_time","serverTime","generated_at","generatedAt",
+            "updated_at","updatedAt","request_id","requestId","nonce","now","fecha_consulta"
+        };
+
+        internal static Button CreateActionButton(string caption, Action click)
+        {
+            var b = new Button
+            {
+                Content = caption,
+                Padding = new Thickness(12, 7, 12, 7),
+                Margin = new Thickness(0, 0, 9, 0),
+                MinWidth = 105
+            };
+            // Discards sender and event args; the callback receives no information about which
+            // button raised it.
+            b.Click += (_, __) => click();
+            return b;
+        }
+
+        /// <summary>
+        /// Polls after the account dialog closes and stops itself on the first detected change. The
+        /// checks run in priority order: external active marker, newly added account, changed store
+        /// selection, changed account count.
+        /// </summary>
+        private void BfaAccountWatchTimerV103_Tick(object sender, EventArgs e)
+        {
+            _bfaAccountWatchTicksV103++;
+
+            try
+            {
+                var active = ReadBfaActiveMarkerV106();
+
+                // Compared case-insensitively, so a marker that differs only in letter case does
+                // not count as a switch.
+                if (!string.IsNullOrWhiteSpace(active) &&
+                    !string.Equals(active, _bfaSessionEmailV106, StringComparison.OrdinalIgnoreCase))
+                {
+                    _bfaSessionEmailV106 = active.Trim();
+                    SelectBfaAccountCompatV103(_bfaSessionEmailV106);
+                    RefreshPanelAccountInfo();
+                    _bfaAccountWatchTimerV103?.Stop();
+                    return;
+                }
+
+                var current = CyberexBfaAccountStoreV113.GetAccounts();
+
+                var currentSet = new HashSet<string>(
+                    current.Select(c => c.Email).Where(x => !string.IsNullOrWhiteSpace(x)),
+                    StringComparer.OrdinalIgnoreCase);
+
+                // With no snapshot taken before the dialog, every stored account with an email
+                // counts as new.
+                var before = _bfaAccountsBeforeDialogV103 ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+                // Takes the last unseen email in store order, so when several accounts were added,
+                // the final one becomes the session account.
+                var newAccount = current.LastOrDefault(
+                    m => !string.IsNullOrWhiteSpace(m.Email) && !before.Contains(m.Email));
+
+                if (newAccount != null && !string.IsNullOrWhiteSpace(newAccount.Email))
+                {
+                    _bfaSessionEmailV106 = newAccount.Email.Trim();
+                    SelectBfaAccountCompatV103(_bfaSessionEmailV106);
+                    RefreshPanelAccountInfo();
+                    _bfaAccountWatchTimerV103?.Stop();
+                    return;
+                }
+
+                var changedActive = GetStoreActiveEmailV143();
+
+                // Fires even when the store's active email became blank; then nothing is
+                // persisted, but the panel is still refreshed.
+                if (!string.Equals(changedActive, _bfaSelectedBeforeDialogV103, StringComparison.OrdinalIgnoreCase))
+                {
+                    if (!string.IsNullOrWhiteSpace(changedActive))
+                        PersistEffectiveBfaAccountV143(changedActive);
+
+                    RefreshPanelAccountInfo();
+                    _bfaAccountWatchTimerV103?.Stop();
+                    return;
+                }
+
+                // Catches removals and other count changes that select no new account; the panel
+                // refreshes without changing the session email.
+                if (currentSet.Count != before.Count)
+                {
+                    RefreshPanelAccountInfo();
+                    _bfaAccountWatchTimerV103?.Stop();
+                    return;
+                }
+            }
+            catch
+            {
+            }
+
+            // Gives up after 172 ticks, still refreshing the panel once so it reflects whatever
+            // the dialog left behind.
+            if (_bfaAccountWatchTicksV103 >= 172)
+            {
+                RefreshPanelAccountInfo();
+                _bfaAccountWatchTimerV103?.Stop();
+            }
+        }
+
+        private sealed class CyberexAddonV20
+        {
+            public string Name { get; set; } = "";
+            public string Folder { get; set; } = "";
+            public string Version { get; set; } = "";
+            public string Interface { get; set; } = "";
+        }
+
+        /// <summary>
+        /// Lowercase property names match the JSON field names directly, so no name attributes are
+        /// needed here.
+        /// </summary>
+        private sealed class BfaManifestV124
+        {
+            public string version { get; set; }
+            public List<BfaManifestFileV124> files { get; set; } = new List<BfaManifestFileV124>();
+        }
+
+        private sealed class BfaManifestFileV124
+        {
+            public string path { get; set; } = string.Empty;
+            public long size { get; set; }
+        }
+
+        private sealed class SignedUrlResponseV124
+        {
+            public bool ok { get; set; }
+            public string url { get; set; }
+            public string error { get; set; }
+        }
+
+        private sealed class SliderItemV90
+        {
+            /// <summary>
+            /// Explicit names keep the camel-case JSON fields bound to these Pascal-case properties
+            /// regardless of serializer naming options.
+            /// </summary>
+            [JsonPropertyName("id")]
+            public int Id { get; set; }
+
+            [JsonPropertyName("imageUrl")]
+            public string ImageUrl { get; set; } = "";
+        }
+
+        private sealed class SliderResponseV90
+        {
+            [JsonPropertyName("ok")]
+            public bool Ok { get; set; }
+
+            [JsonPropertyName("slides")]
+            public List<SliderItemV90> Slides { get; set; }
+        }
+    }
+}
