@@ -17,10 +17,10 @@ namespace WoWLauncher
         public const string Portal = "logon.game-portal.example:3726";
 
         [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern bool SetForegroundWindow(IntPtr hWnd);
+        internal static extern bool SetForegroundWindow(IntPtr hWnd);
         [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-        private const int SW_RESTORE = 9;
+        internal static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+        internal const int SW_RESTORE = 9;
 
         private static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LanbeRex");
         private static string SavedFolderFile => Path.Combine(DataDir, "CATA_GAME_FOLDER.txt");
@@ -271,7 +271,7 @@ namespace WoWLauncher
         /// Characters that SendKeys treats as special are wrapped in braces. For example "a+b"
         /// becomes "a{+}b". All other characters pass through unchanged.
         /// </summary>
-        private static string EscapeSendKeys(string value)
+        internal static string EscapeSendKeys(string value)
         {
             var sb = new StringBuilder();
             foreach (char c in value)
@@ -313,7 +313,7 @@ namespace WoWLauncher
 
     internal static class CyberexSocialBridgeV141
     {
-        private const string ApiUrl = "https://game-portal.example/api/launcher/social/api.php";
+        internal const string ApiUrl = "https://game-portal.example/api/launcher/social/api.php";
         /// <summary>
         /// One shared client for all calls, with a 20 second limit per request.
         /// </summary>
@@ -344,12 +344,16 @@ namespace WoWLauncher
             return token;
         }
 
-        private static async Task<System.Text.Json.JsonDocument> PostAsync(string action, object? payload = null)
+        /// <summary>
+        /// Sign-in and registration pass withToken false and send an empty token.
+        /// </summary>
+        internal static async Task<System.Text.Json.JsonDocument> PostAsync(string action, object? payload = null, bool withToken = true)
         {
-            // The token is read again for the log line. If there is no active session, this throws
-            // before any request is sent.
-            var body = System.Text.Json.JsonSerializer.Serialize(new { action, token = ReadToken(), payload = payload ?? new { } });
-            LogChatV159($"POST action={action} tokenLength={ReadToken().Length}");
+            // If a call that needs the token has no active session, this throws before any request
+            // is sent.
+            string token = withToken ? ReadToken() : string.Empty;
+            var body = System.Text.Json.JsonSerializer.Serialize(new { action, token, payload = payload ?? new { } });
+            LogChatV159($"POST action={action} tokenLength={token.Length}");
             using var content = new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/json");
             using var response = await Http.PostAsync(ApiUrl, content);
             // The HTTP status is only logged. Success is decided entirely by the JSON "ok" field,
@@ -371,11 +375,12 @@ namespace WoWLauncher
             if (!ok)
             {
                 string message = doc.RootElement.TryGetProperty("message", out var m) ? m.GetString() ?? "Error de Cyberex Social." : "Error de Cyberex Social.";
+                string code = doc.RootElement.TryGetProperty("code", out var c) ? c.ToString() : string.Empty;
                 LogChatV159("API_ERROR action=" + action + " message=" + message);
                 // The document is disposed here because ownership passes to the caller only on
                 // success. Callers then dispose it through using.
                 doc.Dispose();
-                throw new InvalidOperationException(message);
+                throw new SocialApiException(message, code);
             }
             return doc;
         }

@@ -39,6 +39,33 @@ public partial class MainWindow : Window
     private readonly HashSet<string> _socialInboxSeededV162 = new(StringComparer.OrdinalIgnoreCase);
     private List<SocialFriend> _socialInboxFriendsV162 = new();
 
+    private bool _realExit;
+    private Forms.NotifyIcon? _trayIcon;
+    private bool _bfaDownloadPausedV154;
+    private bool _bfaDownloadBusyV127;
+    private CancellationTokenSource? _bfaDownloadCtsV154;
+    private bool _bfaInstalledV58;
+    private bool _socialInboxCheckingV162;
+    private System.Windows.Threading.DispatcherTimer? _socialInboxTimerV162;
+    private System.Windows.Threading.DispatcherTimer? _onlinePlayersTimerV141;
+    private int _onlinePlayersValueV141;
+    private bool _bnManualMaximized;
+    private Rect _bnRestoreBounds;
+    private int _launcherSectionIndex;
+    private bool _announcementActive;
+    private System.Windows.Threading.DispatcherTimer? _maintenanceMarqueeTimerV166;
+    private int _maintenanceIndexV166;
+    private int _maintenanceHoldTicksV166;
+    private double _maintenanceMarqueeXv166;
+    private string? _bfaSessionEmailV106;
+    private HashSet<string>? _bfaAccountsBeforeDialogV103;
+    private string? _bfaSelectedBeforeDialogV103;
+    private System.Windows.Threading.DispatcherTimer? _bfaAccountWatchTimerV103;
+    private int _bfaAccountWatchTicksV103;
+    private Button? _legacyPlayButtonV56;
+    private Button? _legacyInstallButtonV58;
+    private Button? _legacyLocateButtonV58;
+
     public MainWindow()
     {
         InitializeComponent();

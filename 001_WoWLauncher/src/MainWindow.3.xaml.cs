@@ -298,6 +298,13 @@ namespace WoWLauncher
             return null;
         }
 
+        private static string? GetStoreActiveEmailV143() => CyberexBfaAccountStoreV113.GetSelectedEmail();
+
+        /// <summary>
+        /// The session email and the marker file follow the store's email.
+        /// </summary>
+        private void PersistEffectiveBfaAccountV143(string email) => SelectBfaAccountCompatV103(email);
+
         /// <summary>
         /// Snapshots the saved accounts and the current selection before an account dialog opens,
         /// then polls for changes while the dialog runs.
@@ -1012,6 +1019,82 @@ namespace WoWLauncher
 
             gearButton.ContextMenu = menu;
             menu.IsOpen = true;
+        }
+
+        private async void BfaGearOptionV80_Click(object sender, RoutedEventArgs e)
+        {
+            string option = (sender as MenuItem)?.Tag as string ?? string.Empty;
+
+            try
+            {
+                // These three don't need a game folder: settings, a new download (which asks for
+                // a folder itself, and keeps complete files) and choosing another folder.
+                switch (option)
+                {
+                    case "config":
+                        MenuSettings_Click(sender, e);
+                        return;
+                    case "repair":
+                    case "updates":
+                        await DescargarYCorrigirRealmlistV22Async();
+                        return;
+                    case "modify":
+                        SelectBfaFolderV144();
+                        return;
+                }
+
+                string? root = GetBfaRootV144();
+
+                if (root == null)
+                {
+                    MessageBox.Show("No hay una carpeta de Cataclismo seleccionada. Usa Modificar instalación.", "Cyberex Cataclismo", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+
+                string? exe = BfaExeNamesV144.Select(name => Path.Combine(root, name)).FirstOrDefault(File.Exists);
+
+                switch (option)
+                {
+                    case "explorer":
+                        Process.Start(new ProcessStartInfo { FileName = root, UseShellExecute = true });
+                        break;
+                    case "shortcut":
+                    case "version":
+                        if (exe == null)
+                        {
+                            MessageBox.Show("No se encontró el ejecutable del juego en:\n" + root, "Cyberex Cataclismo", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        }
+                        else if (option == "version")
+                        {
+                            MessageBox.Show("Versión del cliente: " + FileVersionInfo.GetVersionInfo(exe).FileVersion, "Cyberex Cataclismo", MessageBoxButton.OK, MessageBoxImage.Information);
+                        }
+                        else
+                        {
+                            // Crea un .lnk mediante WScript.Shell.
+                            Type shellType = Type.GetTypeFromProgID("WScript.Shell")
+                                ?? throw new InvalidOperationException("No se puede crear un acceso directo en Windows.");
+                            dynamic shell = Activator.CreateInstance(shellType)!;
+                            dynamic shortcut = shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Cataclismo 4.3.4.lnk"));
+                            shortcut.TargetPath = exe;
+                            shortcut.WorkingDirectory = root;
+                            shortcut.IconLocation = exe + ",0";
+                            shortcut.Save();
+                            MessageBox.Show("Se creó el acceso directo en el escritorio.", "Cyberex Cataclismo", MessageBoxButton.OK, MessageBoxImage.Information);
+                        }
+                        break;
+                    case "uninstall":
+                        if (MessageBox.Show("¿Desinstalar Cataclismo 4.3.4?\n\nSe borrará la carpeta:\n" + root, "Cyberex Cataclismo", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                            return;
+                        Directory.Delete(root, true);
+                        File.Delete(BfaPathMarkerV124);
+                        RefreshBfaLaunchPanelV58();
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Cyberex Cataclismo", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
         #endregion
 

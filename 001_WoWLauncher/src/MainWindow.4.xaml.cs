@@ -6,11 +6,13 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
 namespace WoWLauncher
@@ -47,6 +49,162 @@ namespace WoWLauncher
             // button raised it.
             b.Click += (_, __) => click();
             return b;
+        }
+
+        private const string SliderUrlV90 = "https://game-portal.example/api/launcher/slider.json";
+        private string _sliderSignatureV90 = "";
+        private int _sliderIndexV90;
+        private DispatcherTimer? _sliderTimerV90;
+
+        private string ReadBfaPathV124()
+        {
+            try
+            {
+                return File.Exists(BfaPathMarkerV124) ? File.ReadAllText(BfaPathMarkerV124).Trim() : "";
+            }
+            catch
+            {
+                return "";
+            }
+        }
+
+        private void SaveBfaPathV124(string root)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(BfaPathMarkerV124)!);
+            File.WriteAllText(BfaPathMarkerV124, root);
+        }
+
+        /// <summary>
+        /// The panels are prepared once the window has loaded, when the visual tree that the
+        /// legacy lookups walk exists. The live content then refreshes at once and every 30 seconds.
+        /// </summary>
+        private void StartLiveContentRefreshV140()
+        {
+            Loaded += async (_, __) =>
+            {
+                SetLauncherSection("inicio");
+                RefreshBfaLaunchPanelV58();
+                RefreshPanelAccountInfo();
+                HideLegacyPlayCardV56();
+                SuppressDuplicateSliderV143();
+                StartOnlinePlayersTickerV141();
+
+                var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+                timer.Tick += async (_, __) => await RefreshLiveContentV140Async();
+                timer.Start();
+                await RefreshLiveContentV140Async();
+            };
+        }
+
+        private async Task RefreshLiveContentV140Async()
+        {
+            await RefreshLauncherAnnouncementAsync();
+            await RefreshSliderV90Async();
+            await RefreshSocialAsync();
+        }
+
+        /// <summary>
+        /// Slides are replaced only when the JSON changed apart from its volatile keys, so a
+        /// refresh of the same content keeps the current slide.
+        /// </summary>
+        private async Task RefreshSliderV90Async()
+        {
+            try
+            {
+                string json = (await _liveHttpV140.GetStringAsync(SliderUrlV90)).TrimStart('\uFEFF');
+                string signature = WithoutVolatileKeysV140(JsonNode.Parse(json))?.ToJsonString() ?? "";
+                if (signature == _sliderSignatureV90) return;
+
+                var response = JsonSerializer.Deserialize<SliderResponseV90>(json);
+                if (response == null || !response.Ok) return;
+
+                _sliderSignatureV90 = signature;
+                _sliderItemsV90.Clear();
+                _sliderItemsV90.AddRange((response.Slides ?? new List<SliderItemV90>()).Where(x => !string.IsNullOrWhiteSpace(x.ImageUrl)));
+                _sliderIndexV90 = 0;
+                await ShowSliderItemV90Async();
+
+                if (_launcherSectionIndex == 0 && _sliderItemsV90.Count > 1)
+                    StartSliderTimerV90();
+                else
+                    StopSliderTimerV90();
+            }
+            catch
+            {
+            }
+        }
+
+        private static JsonNode? WithoutVolatileKeysV140(JsonNode? node)
+        {
+            if (node is JsonObject obj)
+            {
+                foreach (string key in obj.Select(p => p.Key).ToList())
+                {
+                    if (_volatileJsonKeysV140.Contains(key)) obj.Remove(key);
+                    else WithoutVolatileKeysV140(obj[key]);
+                }
+            }
+            else if (node is JsonArray array)
+            {
+                foreach (JsonNode? item in array) WithoutVolatileKeysV140(item);
+            }
+            return node;
+        }
+
+        private async Task ShowSliderItemV90Async()
+        {
+            if (_sliderItemsV90.Count == 0)
+            {
+                newsSliderImageV90.Source = null;
+                return;
+            }
+
+            try
+            {
+                byte[] bytes = await SliderHttpV90.GetByteArrayAsync(_sliderItemsV90[_sliderIndexV90].ImageUrl);
+                var image = new BitmapImage();
+                image.BeginInit();
+                image.CacheOption = BitmapCacheOption.OnLoad;
+                image.StreamSource = new MemoryStream(bytes);
+                image.EndInit();
+                newsSliderImageV90.Source = image;
+            }
+            catch
+            {
+            }
+        }
+
+        private async void MoveSliderV90(int step)
+        {
+            if (_sliderItemsV90.Count == 0) return;
+            _sliderIndexV90 = (_sliderIndexV90 + step + _sliderItemsV90.Count) % _sliderItemsV90.Count;
+            await ShowSliderItemV90Async();
+        }
+
+        private void NewsSliderPrevV90_Click(object sender, RoutedEventArgs e) => MoveSliderV90(-1);
+
+        private void NewsSliderNextV90_Click(object sender, RoutedEventArgs e) => MoveSliderV90(1);
+
+        /// <summary>
+        /// Called only on the home section with more than one slide, so the arrows show with it.
+        /// </summary>
+        private void StartSliderTimerV90()
+        {
+            if (_sliderTimerV90 == null)
+            {
+                _sliderTimerV90 = new DispatcherTimer { Interval = TimeSpan.FromSeconds(7) };
+                _sliderTimerV90.Tick += (_, __) => MoveSliderV90(1);
+            }
+            _sliderTimerV90.Start();
+            newsSliderPrevV90.Visibility = Visibility.Visible;
+            newsSliderNextV90.Visibility = Visibility.Visible;
+        }
+
+        private void StopSliderTimerV90()
+        {
+            _sliderTimerV90?.Stop();
+            newsSliderPrevV90.Visibility = Visibility.Collapsed;
+            newsSliderNextV90.Visibility = Visibility.Collapsed;
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -86,6 +87,58 @@ namespace WoWLauncher
                 bnTopStatus.Text = "Desconectado";
 
             SetSocialAvatar(CyberexSocialService.GetLocalAvatarId());
+        }
+
+        /// <summary>
+        /// A session the server no longer accepts signs out; any other failure, such as no
+        /// connection, keeps the connected view.
+        /// </summary>
+        private async Task RefreshSocialAsync()
+        {
+            if (!CyberexSocialService.HasToken)
+            {
+                ShowSocialLoggedOut();
+                return;
+            }
+
+            try
+            {
+                var state = await CyberexSocialService.GetStateAsync();
+                topSocialDisplayName.Text = state.DisplayName;
+                ShowSocialConnectedStableV152();
+                RenderRequestsIfChangedV141(state);
+                RenderFriendsIfChangedV141(state);
+                _socialInboxFriendsV162 = state.Friends ?? new List<SocialFriend>();
+                StartSocialInboxWatcherV162();
+            }
+            catch (SocialApiException ex) when (ex.Code == "invalid_session")
+            {
+                CyberexSocialService.Logout();
+                ShowSocialLoggedOut();
+            }
+            catch
+            {
+                ShowSocialConnectedStableV152();
+            }
+        }
+
+        private async void SocialAvatar_Click(object sender, RoutedEventArgs e)
+        {
+            if (!CyberexSocialService.HasToken)
+            {
+                var auth = new SocialAuthWindow { Owner = this };
+                if (auth.ShowDialog() != true || !auth.Authenticated)
+                    return;
+            }
+
+            await RefreshSocialAsync();
+        }
+
+        private void SocialLogout_Click(object sender, RoutedEventArgs e)
+        {
+            CyberexSocialService.Logout();
+            _socialInboxFriendsV162 = new List<SocialFriend>();
+            ShowSocialLoggedOut();
         }
 
         /// <summary>

@@ -534,6 +534,44 @@ public partial class MainWindow
                CyberexExeNamesV22.Any(x => File.Exists(Path.Combine(root, x)));
     }
 
+    private static bool IsValidBfaRootV124(string root) => EsClienteCataV22(root);
+
+    /// <summary>
+    /// Compares the manifest entry's file name with the class's exe names as they are written.
+    /// </summary>
+    private static bool IsBfaExecutableCandidateV132(string rel) => CyberexExeNamesV22.Contains(Path.GetFileName(rel));
+
+    /// <summary>
+    /// The bucket may nest the client in one top folder, so the first subfolder holding an exe
+    /// counts when the root itself holds none.
+    /// </summary>
+    private static string? FindDownloadedBfaRootV131(string root)
+    {
+        if (EsClienteCataV22(root)) return root;
+        return Directory.Exists(root) ? Directory.GetDirectories(root).FirstOrDefault(EsClienteCataV22) : null;
+    }
+
+    /// <summary>
+    /// A folder without a client is left untouched, so choosing an empty install folder works.
+    /// </summary>
+    private static void AplicarRealmlistCyberexV10(string folder)
+    {
+        if (EsClienteCataV22(folder)) PrepararRealmlistV22(folder);
+    }
+
+    /// <summary>
+    /// The client recreates Cache on start; a folder that can't be deleted doesn't stop the launch.
+    /// </summary>
+    private static void BorrarCacheAlJugarV22(string root)
+    {
+        try
+        {
+            string cache = Path.Combine(root, "Cache");
+            if (Directory.Exists(cache)) Directory.Delete(cache, true);
+        }
+        catch { }
+    }
+
     private async Task DescargarYCorrigirRealmlistV22Async()
     {
         await StartBfaIdriveDownloadV124Async();
