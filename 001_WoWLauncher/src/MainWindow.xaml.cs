@@ -224,7 +224,7 @@ public partial class MainWindow
                         throw new IOException(
                             "No se encontró este archivo en el bucket IDrive.\n\n" +
                             "Archivo local: " + rel + "\n" +
-                            "Probé:\n - " + rel + "\n - BFA-CYBEREX/" + rel + "\n\n" + lastError);
+                            "Probé:\n - " + rel + "\n - CATACLYSM-CYBEREX/" + rel + "\n\n" + lastError);
                     }
                     // Si es un ejecutable, saltamos este archivo y seguimos con los demás.
                     continue;
