@@ -28,6 +28,8 @@ namespace WoWLauncher
         private bool _refreshing;
         private string _myTag = string.Empty;
 
+        internal int LastMessageId => _lastMessageId;
+
         public CyberexChatWindowV141(string friendName, string friendTag, int avatarId, bool officialSupport, bool online)
         {
             _friendName = friendName;
@@ -112,7 +114,7 @@ namespace WoWLauncher
             _input.Background = new SolidColorBrush(Color.FromRgb(41, 47, 59));
             _input.Foreground = Brushes.White;
             _input.BorderBrush = new SolidColorBrush(Color.FromRgb(90, 104, 126));
-            _input.KeyDown += Input_KeyDown;
+            _input.PreviewKeyDown += Input_KeyDown;
             Grid.SetColumn(_input, 1);
             composerGrid.Children.Add(_input);
             Button send = MakeButton("ENVIAR", 88);

@@ -164,8 +164,14 @@ namespace WoWLauncher
             // chat would open twice.
             _socialChatWindowsV141[key] = chat;
             // The entry is removed on close, so a later poll or click builds a new window instead
-            // of reusing a closed one.
-            chat.Closed += (_, _) => _socialChatWindowsV141.Remove(key);
+            // of reusing a closed one. The inbox skips open chats, so on close its mark moves up to
+            // the last message the chat showed, and replies read there do not reopen it.
+            chat.Closed += (_, _) =>
+            {
+                _socialChatWindowsV141.Remove(key);
+                if (_socialInboxSeededV162.Contains(key))
+                    _socialInboxLastIncomingIdV162[key] = Math.Max(_socialInboxLastIncomingIdV162.TryGetValue(key, out var last) ? last : 0, chat.LastMessageId);
+            };
             chat.Show();
             chat.Activate();
         }
