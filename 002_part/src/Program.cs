@@ -52,8 +52,10 @@ static class Program
         MakeShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"Cyberex Launcher.lnk"),launcher,Target,"Cyberex Cataclismo 4.3.4");
         // The script rebuilds the path from LOCALAPPDATA and uses the same shortcut names as the
         // two calls above, so it must change with them. It removes only the install folder and
-        // shortcuts.
-        File.WriteAllText(Path.Combine(Target,"Desinstalar_Cyberex.cmd"),"@echo off\r\npowershell.exe -NoProfile -ExecutionPolicy Bypass -Command \"$ErrorActionPreference='Stop';$path=Join-Path $env:LOCALAPPDATA 'Programs\\CyberexLauncher';if(Get-Process -Name 'CyberexLauncher' -ErrorAction SilentlyContinue){Write-Host 'Cierra primero Cyberex Launcher'; pause; exit};$a=Join-Path ([Environment]::GetFolderPath('StartMenu')) 'Programs\\Cyberex Launcher.lnk';$b=Join-Path ([Environment]::GetFolderPath('DesktopDirectory')) 'Cyberex Launcher.lnk';Remove-Item -LiteralPath $a,$b -Force -ErrorAction SilentlyContinue;Remove-Item -LiteralPath $path -Recurse -Force;Write-Host 'Desinstalado; los datos del juego no se eliminan.'\"\r\npause\r\n");
+        // shortcuts. It first leaves the folder, which cmd and PowerShell would otherwise hold as
+        // their working directory, and (goto) ends the batch before PowerShell deletes it, so the
+        // rest of that line, pause included, still runs.
+        File.WriteAllText(Path.Combine(Target,"Desinstalar_Cyberex.cmd"),"@echo off\r\ncd /d \"%TEMP%\"\r\n(goto) 2>nul & powershell.exe -NoProfile -ExecutionPolicy Bypass -Command \"$ErrorActionPreference='Stop';$path=Join-Path $env:LOCALAPPDATA 'Programs\\CyberexLauncher';if(Get-Process -Name 'CyberexLauncher' -ErrorAction SilentlyContinue){Write-Host 'Cierra primero Cyberex Launcher'; pause; exit};$a=Join-Path ([Environment]::GetFolderPath('StartMenu')) 'Programs\\Cyberex Launcher.lnk';$b=Join-Path ([Environment]::GetFolderPath('DesktopDirectory')) 'Cyberex Launcher.lnk';Remove-Item -LiteralPath $a,$b -Force -ErrorAction SilentlyContinue;Remove-Item -LiteralPath $path -Recurse -Force;Write-Host 'Desinstalado; los datos del juego no se eliminan.'\" & pause\r\n");
         MessageBox.Show("Instalación completada.\n\nSe creó el acceso directo en el escritorio.\n\nPara desinstalar, usa Desinstalar_Cyberex.cmd dentro de la carpeta de instalación.",Product,MessageBoxButtons.OK,MessageBoxIcon.Information);
     }
 
