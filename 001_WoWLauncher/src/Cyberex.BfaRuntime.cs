@@ -161,10 +161,10 @@ namespace WoWLauncher
             if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) return new BfaGameState { HasSelectedFolder = false };
 
             string? exe = ReadExe();
-            // The saved exe is reused only if it still exists and its path starts with the
-            // selected folder. Otherwise detection runs again, which also rewrites the config and
-            // the saved exe file.
-            if (string.IsNullOrWhiteSpace(exe) || !exe.StartsWith(folder, StringComparison.OrdinalIgnoreCase) || !File.Exists(exe))
+            // The saved exe is reused only if it still exists and lies inside the selected folder;
+            // the trailing separator keeps a sibling such as "WoW2" from matching "WoW". Otherwise
+            // detection runs again, which also rewrites the config and the saved exe file.
+            if (string.IsNullOrWhiteSpace(exe) || !exe.StartsWith(Path.TrimEndingDirectorySeparator(folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(exe))
                 exe = RefreshDetectedExe(folder);
 
             // Stays false if listing the folder fails, so an unreadable folder is reported as not
@@ -246,7 +246,7 @@ namespace WoWLauncher
                     UseShellExecute = true
                 };
 
-                var process = Process.Start(psi);
+                using var process = Process.Start(psi);
                 if (process is null) return false;
 
                 // Auto-login needs the flag, a non-blank email and a non-empty password. A

@@ -598,8 +598,10 @@ namespace WoWLauncher
                     // aproximadamente dentro del mismo punto.
                     if (_bnManualMaximized)
                     {
+                        // PointToScreen gives device pixels; Left and Top take WPF units.
                         System.Windows.Point screenPoint =
-                            this.PointToScreen(pos);
+                            (System.Windows.PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? System.Windows.Media.Matrix.Identity)
+                                .Transform(this.PointToScreen(pos));
 
                         // The ratio keeps the cursor at the same relative horizontal spot after
                         // restoring. For example, a click at x 960 on a 1920-wide window gives
@@ -892,7 +894,7 @@ namespace WoWLauncher
                 PrepararRealmlistV22(selectedRoot);
                 BorrarCacheAlJugarV22(selectedRoot);
 
-                Process.Start(new ProcessStartInfo { FileName = exe, WorkingDirectory = selectedRoot, UseShellExecute = true });
+                Process.Start(new ProcessStartInfo { FileName = exe, WorkingDirectory = selectedRoot, UseShellExecute = true })?.Dispose();
 
                 // Auto-login runs only when the account has it enabled and has both an email and a
                 // password. It is started without being awaited.

@@ -31,7 +31,7 @@ namespace WoWLauncher
                 return;
             }
 
-            if (Keyboard.FocusedElement is TextBox textBox)
+            if (Keyboard.FocusedElement is TextBox textBox && !textBox.IsReadOnly)
             {
                 int start = textBox.SelectionStart;
                 int length = textBox.SelectionLength;
