@@ -169,8 +169,8 @@ namespace WoWLauncher
             chat.Closed += (_, _) =>
             {
                 _socialChatWindowsV141.Remove(key);
-                if (_socialInboxSeededV162.Contains(key))
-                    _socialInboxLastIncomingIdV162[key] = Math.Max(_socialInboxLastIncomingIdV162.TryGetValue(key, out var last) ? last : 0, chat.LastMessageId);
+                if (_socialInboxLastIncomingIdV162.TryGetValue(key, out var last))
+                    _socialInboxLastIncomingIdV162[key] = Math.Max(last, chat.LastMessageId);
             };
             chat.Show();
             chat.Activate();
