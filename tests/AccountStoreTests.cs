@@ -5,41 +5,41 @@ public class AccountStoreTests
     [Fact]
     public void AccountsAreAddedSelectedAndRemoved()
     {
-        CyberexBfaAccountStoreV113.AddOrUpdateAndSelect("uno@example.com", "clave1", true);
-        CyberexBfaAccountStoreV113.AddOrUpdateAndSelect("dos@example.com", "clave2", false);
-        CyberexBfaAccountStoreV113.AddOrUpdateAndSelect("   ", "clave3", true);
-        Assert.Equal(new[] { "uno@example.com", "dos@example.com" }, CyberexBfaAccountStoreV113.GetAccounts().Select(a => a.Email));
-        Assert.Equal("dos@example.com", CyberexBfaAccountStoreV113.GetSelectedEmail());
+        CyberexBfaAccountStore.AddOrUpdateAndSelect("uno@example.com", "clave1", true);
+        CyberexBfaAccountStore.AddOrUpdateAndSelect("dos@example.com", "clave2", false);
+        CyberexBfaAccountStore.AddOrUpdateAndSelect("   ", "clave3", true);
+        Assert.Equal(new[] { "uno@example.com", "dos@example.com" }, CyberexBfaAccountStore.GetAccounts().Select(a => a.Email));
+        Assert.Equal("dos@example.com", CyberexBfaAccountStore.GetSelectedEmail());
 
-        CyberexBfaAccountStoreV113.SelectAccount("uno@example.com");
-        var credential = CyberexBfaAccountStoreV113.GetSelectedCredential();
+        CyberexBfaAccountStore.SelectAccount("uno@example.com");
+        var credential = CyberexBfaAccountStore.GetSelectedCredential();
         Assert.NotNull(credential);
         Assert.Equal("uno@example.com", credential!.Email);
         Assert.True(credential.AutoLogin);
         Assert.True(string.IsNullOrEmpty(credential.Password));
 
-        CyberexBfaAccountStoreV113.RemoveAccount("uno@example.com");
-        Assert.Equal("dos@example.com", CyberexBfaAccountStoreV113.GetSelectedEmail());
-        Assert.False(CyberexBfaAccountStoreV113.GetSelectedCredential()!.AutoLogin);
+        CyberexBfaAccountStore.RemoveAccount("uno@example.com");
+        Assert.Equal("dos@example.com", CyberexBfaAccountStore.GetSelectedEmail());
+        Assert.False(CyberexBfaAccountStore.GetSelectedCredential()!.AutoLogin);
 
-        CyberexBfaAccountStoreV113.RemoveAccount("dos@example.com");
-        Assert.Null(CyberexBfaAccountStoreV113.GetSelectedEmail());
-        Assert.Null(CyberexBfaAccountStoreV113.GetSelectedCredential());
+        CyberexBfaAccountStore.RemoveAccount("dos@example.com");
+        Assert.Null(CyberexBfaAccountStore.GetSelectedEmail());
+        Assert.Null(CyberexBfaAccountStore.GetSelectedCredential());
     }
 
     [Fact]
     public void EmailsMatchIgnoringCaseAndUnknownOnesAreNotSelected()
     {
-        CyberexBfaAccountStoreV113.AddOrUpdateAndSelect("  Tres@Example.com ", "a", true);
-        CyberexBfaAccountStoreV113.AddOrUpdateAndSelect("tres@example.com", "b", false);
-        CyberexBfaAccountStoreV113.SelectAccount("nadie@example.com");
+        CyberexBfaAccountStore.AddOrUpdateAndSelect("  Tres@Example.com ", "a", true);
+        CyberexBfaAccountStore.AddOrUpdateAndSelect("tres@example.com", "b", false);
+        CyberexBfaAccountStore.SelectAccount("nadie@example.com");
 
-        var account = Assert.Single(CyberexBfaAccountStoreV113.GetAccounts());
+        var account = Assert.Single(CyberexBfaAccountStore.GetAccounts());
         Assert.Equal("tres@example.com", account.Email);
         Assert.False(account.AutoLogin);
-        Assert.Equal("tres@example.com", CyberexBfaAccountStoreV113.GetSelectedEmail());
+        Assert.Equal("tres@example.com", CyberexBfaAccountStore.GetSelectedEmail());
 
-        CyberexBfaAccountStoreV113.RemoveAccount("TRES@example.com");
-        Assert.Empty(CyberexBfaAccountStoreV113.GetAccounts());
+        CyberexBfaAccountStore.RemoveAccount("TRES@example.com");
+        Assert.Empty(CyberexBfaAccountStore.GetAccounts());
     }
 }

@@ -30,8 +30,8 @@ namespace WoWLauncher
             panel.Children.Add(Header("CUENTAS GUARDADAS"));
             panel.Children.Add(_accounts);
             var listActions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 18) };
-            listActions.Children.Add(MainWindow.CreateActionButton("Seleccionar", () => OnChosen(CyberexBfaAccountStoreV113.SelectAccount, "Cuenta seleccionada.")));
-            listActions.Children.Add(MainWindow.CreateActionButton("Eliminar", () => OnChosen(CyberexBfaAccountStoreV113.RemoveAccount, "Cuenta eliminada.")));
+            listActions.Children.Add(MainWindow.CreateActionButton("Seleccionar", () => OnChosen(CyberexBfaAccountStore.SelectAccount, "Cuenta seleccionada.")));
+            listActions.Children.Add(MainWindow.CreateActionButton("Eliminar", () => OnChosen(CyberexBfaAccountStore.RemoveAccount, "Cuenta eliminada.")));
             panel.Children.Add(listActions);
 
             panel.Children.Add(Header(createMode ? "CREAR CUENTA" : "AÑADIR O ACTUALIZAR CUENTA"));
@@ -57,7 +57,7 @@ namespace WoWLauncher
         private void LoadAccounts()
         {
             _accounts.Items.Clear();
-            foreach (var account in CyberexBfaAccountStoreV113.GetAccounts())
+            foreach (var account in CyberexBfaAccountStore.GetAccounts())
             {
                 var item = new ListBoxItem { Content = account.Email + (account.Selected ? "  (seleccionada)" : string.Empty), Tag = account.Email };
                 _accounts.Items.Add(item);
@@ -84,7 +84,7 @@ namespace WoWLauncher
                 _status.Text = "Escribe el correo y la contraseña de la cuenta.";
                 return;
             }
-            CyberexBfaAccountStoreV113.AddOrUpdateAndSelect(_email.Text.Trim(), _password.Password, _autoLogin.IsChecked == true);
+            CyberexBfaAccountStore.AddOrUpdateAndSelect(_email.Text.Trim(), _password.Password, _autoLogin.IsChecked == true);
             _status.Text = "Cuenta guardada y seleccionada.";
             _email.Clear();
             _password.Clear();

@@ -237,7 +237,7 @@ namespace WoWLauncher
                 PrepareConfigForExe(state.Exe);
                 // Game processes already running are captured before the launch, so the auto-login
                 // step can tell the new process apart from older ones.
-                var existingPids = CyberexBfaAutoLoginV138.CaptureExistingWowPids();
+                var existingPids = CyberexBfaAutoLogin.CaptureExistingWowPids();
 
                 var psi = new ProcessStartInfo
                 {
@@ -255,7 +255,7 @@ namespace WoWLauncher
                 {
                     // This call is not awaited. The launch returns true straight away and the
                     // login runs on its own, so its failures do not reach this method's catch.
-                    CyberexBfaAutoLoginV138.RunExplicitAfterLaunchAsync(existingPids, credential.Password!, credential.Email!);
+                    CyberexBfaAutoLogin.RunExplicitAfterLaunchAsync(existingPids, credential.Password!, credential.Email!);
                 }
 
                 return true;
@@ -293,7 +293,7 @@ namespace WoWLauncher
         }
     }
 
-    internal sealed class CyberexChatMessageV141
+    internal sealed class CyberexChatMessage
     {
         public int Id { get; set; }
         public string FromTag { get; set; } = string.Empty;
@@ -305,13 +305,13 @@ namespace WoWLauncher
         public string AttachmentType { get; set; } = string.Empty;
     }
 
-    internal sealed class CyberexChatPollV141
+    internal sealed class CyberexChatPoll
     {
         public string MyTag { get; set; } = string.Empty;
-        public List<CyberexChatMessageV141> Messages { get; set; } = new();
+        public List<CyberexChatMessage> Messages { get; set; } = new();
     }
 
-    internal static class CyberexSocialBridgeV141
+    internal static class CyberexSocialBridge
     {
         internal const string ApiUrl = "https://game-portal.example/api/launcher/social/api.php";
         /// <summary>
@@ -319,18 +319,18 @@ namespace WoWLauncher
         /// </summary>
         private static readonly System.Net.Http.HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
-        private static string ChatLogV159 => System.IO.Path.Combine(
+        private static string ChatLog => System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "LanbeRex", "Logs", "social-chat-v159.log");
 
-        private static void LogChatV159(string text)
+        private static void LogChat(string text)
         {
             try
             {
-                var dir = System.IO.Path.GetDirectoryName(ChatLogV159);
+                var dir = System.IO.Path.GetDirectoryName(ChatLog);
                 if (!string.IsNullOrWhiteSpace(dir)) System.IO.Directory.CreateDirectory(dir);
                 System.IO.File.AppendAllText(
-                    ChatLogV159,
+                    ChatLog,
                     $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {text}\r\n",
                     System.Text.Encoding.UTF8);
             }
@@ -353,13 +353,13 @@ namespace WoWLauncher
             // is sent.
             string token = withToken ? ReadToken() : string.Empty;
             var body = System.Text.Json.JsonSerializer.Serialize(new { action, token, payload = payload ?? new { } });
-            LogChatV159($"POST action={action} tokenLength={token.Length}");
+            LogChat($"POST action={action} tokenLength={token.Length}");
             using var content = new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/json");
             using var response = await Http.PostAsync(ApiUrl, content);
             // The HTTP status is only logged. Success is decided entirely by the JSON "ok" field,
             // so an error page that is not JSON ends in the invalid-response exception.
             var raw = await response.Content.ReadAsStringAsync();
-            LogChatV159($"HTTP action={action} status={(int)response.StatusCode}");
+            LogChat($"HTTP action={action} status={(int)response.StatusCode}");
             System.Text.Json.JsonDocument doc;
             try
             {
@@ -376,7 +376,7 @@ namespace WoWLauncher
             {
                 string message = doc.RootElement.TryGetProperty("message", out var m) ? m.GetString() ?? "Error de Cyberex Social." : "Error de Cyberex Social.";
                 string code = doc.RootElement.TryGetProperty("code", out var c) ? c.ToString() : string.Empty;
-                LogChatV159("API_ERROR action=" + action + " message=" + message);
+                LogChat("API_ERROR action=" + action + " message=" + message);
                 // The document is disposed here because ownership passes to the caller only on
                 // success. Callers then dispose it through using.
                 doc.Dispose();
@@ -385,10 +385,10 @@ namespace WoWLauncher
             return doc;
         }
 
-        public static async Task<CyberexChatPollV141> PollChatAsync(string friendTag)
+        public static async Task<CyberexChatPoll> PollChatAsync(string friendTag)
         {
             using var doc = await PostAsync("poll", new { friendTag });
-            var result = new CyberexChatPollV141();
+            var result = new CyberexChatPoll();
             // A response with no "state" gives an empty result rather than an error.
             if (!doc.RootElement.TryGetProperty("state", out var state)) return result;
             if (state.TryGetProperty("battleTag", out var myTag)) result.MyTag = myTag.GetString() ?? string.Empty;
@@ -399,7 +399,7 @@ namespace WoWLauncher
                     // Missing fields fall back to 0 or an empty string. A field that is present
                     // but of the wrong JSON type makes the Get call throw and aborts the whole
                     // poll.
-                    result.Messages.Add(new CyberexChatMessageV141
+                    result.Messages.Add(new CyberexChatMessage
                     {
                         Id = message.TryGetProperty("id", out var id) ? id.GetInt32() : 0,
                         FromTag = message.TryGetProperty("fromTag", out var fromTag) ? fromTag.GetString() ?? string.Empty : string.Empty,

@@ -15,7 +15,7 @@ namespace WoWLauncher
     /// Archivo: %LOCALAPPDATA%\CyberexLauncher\cata_accounts_v1.json
     /// Las contraseñas se cifran con DPAPI para el usuario actual.
     /// </summary>
-    public static class CyberexBfaAccountStoreV113
+    public static class CyberexBfaAccountStore
     {
         /// <summary>
         /// Guards State. Every read or write of it, and every call to Normalize or SaveState,

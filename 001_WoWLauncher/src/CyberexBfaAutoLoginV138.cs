@@ -10,7 +10,7 @@ namespace WoWLauncher
     /// <summary>
     /// Escribe el correo y la contraseña en la pantalla de acceso del cliente recién abierto.
     /// </summary>
-    internal static class CyberexBfaAutoLoginV138
+    internal static class CyberexBfaAutoLogin
     {
         /// <summary>
         /// Process names of the client executables the launcher can start, without ".exe".

@@ -14,7 +14,7 @@ using Microsoft.Win32;
 
 namespace WoWLauncher
 {
-    internal sealed class CyberexChatWindowV141 : Window
+    internal sealed class CyberexChatWindow : Window
     {
         private readonly string _friendName;
         private readonly string _friendTag;
@@ -30,7 +30,7 @@ namespace WoWLauncher
 
         internal int LastMessageId => _lastMessageId;
 
-        public CyberexChatWindowV141(string friendName, string friendTag, int avatarId, bool officialSupport, bool online)
+        public CyberexChatWindow(string friendName, string friendTag, int avatarId, bool officialSupport, bool online)
         {
             _friendName = friendName;
             _friendTag = friendTag;
@@ -182,7 +182,7 @@ namespace WoWLauncher
             _input.Clear();
             try
             {
-                await CyberexSocialBridgeV141.SendMessageAsync(_friendTag, text, "", "", "");
+                await CyberexSocialBridge.SendMessageAsync(_friendTag, text, "", "", "");
                 await RefreshMessagesAsync(true);
             }
             catch (Exception ex)
@@ -204,14 +204,14 @@ namespace WoWLauncher
             }
             try
             {
-                string attachmentUrl = await CyberexSocialBridgeV141.UploadImageAsync(dlg.FileName);
+                string attachmentUrl = await CyberexSocialBridge.UploadImageAsync(dlg.FileName);
                 // An empty URL is turned into an exception so it reaches the same warning dialog
                 // as upload failures, and no blank message is sent.
                 if (string.IsNullOrWhiteSpace(attachmentUrl))
                 {
                     throw new InvalidOperationException("El servidor no devolvió la URL de la imagen.");
                 }
-                await CyberexSocialBridgeV141.SendMessageAsync(_friendTag, string.Empty, attachmentUrl, Path.GetFileName(dlg.FileName), "image");
+                await CyberexSocialBridge.SendMessageAsync(_friendTag, string.Empty, attachmentUrl, Path.GetFileName(dlg.FileName), "image");
                 await RefreshMessagesAsync(true);
             }
             catch (Exception ex)
@@ -233,7 +233,7 @@ namespace WoWLauncher
             _refreshing = true;
             try
             {
-                CyberexChatPollV141 poll = await CyberexSocialBridgeV141.PollChatAsync(_friendTag);
+                CyberexChatPoll poll = await CyberexSocialBridge.PollChatAsync(_friendTag);
                 _myTag = poll.MyTag;
                 // The newest message is detected by the highest Id alone, so an edit or deletion
                 // that leaves the max Id unchanged is not redrawn on a timer tick. An empty list
@@ -257,10 +257,10 @@ namespace WoWLauncher
             }
         }
 
-        private void RenderMessages(List<CyberexChatMessageV141> messages)
+        private void RenderMessages(List<CyberexChatMessage> messages)
         {
             _messagesPanel.Children.Clear();
-            foreach (CyberexChatMessageV141 message in messages)
+            foreach (CyberexChatMessage message in messages)
             {
                 // With no tag known yet, no message counts as mine and everything is shown
                 // left-aligned. Tags are compared ignoring case.

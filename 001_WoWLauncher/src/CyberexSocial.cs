@@ -101,7 +101,7 @@ namespace WoWLauncher
         /// <summary>
         /// Avatar images sit beside the social API, e.g. id 7 gives ".../social/avatars/7.png".
         /// </summary>
-        public static Uri AvatarUri(int avatarId) => new Uri(new Uri(CyberexSocialBridgeV141.ApiUrl), $"avatars/{avatarId}.png");
+        public static Uri AvatarUri(int avatarId) => new Uri(new Uri(CyberexSocialBridge.ApiUrl), $"avatars/{avatarId}.png");
 
         public static Task LoginAsync(string login, string password) => SignInAsync("login", new { login, password });
 
@@ -109,7 +109,7 @@ namespace WoWLauncher
 
         private static async Task SignInAsync(string action, object payload)
         {
-            using var doc = await CyberexSocialBridgeV141.PostAsync(action, payload, withToken: false);
+            using var doc = await CyberexSocialBridge.PostAsync(action, payload, withToken: false);
             string token = doc.RootElement.TryGetProperty("token", out var t) ? t.GetString() ?? "" : "";
             if (string.IsNullOrWhiteSpace(token)) throw new SocialApiException("Cyberex Social no devolvió una sesión.");
             SaveSession(new SocialSession { Token = token });
@@ -121,7 +121,7 @@ namespace WoWLauncher
         /// </summary>
         public static async Task<SocialState> GetStateAsync()
         {
-            using var doc = await CyberexSocialBridgeV141.PostAsync("state");
+            using var doc = await CyberexSocialBridge.PostAsync("state");
             var state = doc.RootElement.TryGetProperty("state", out var s) ? s.Deserialize<SocialState>() ?? new SocialState() : new SocialState();
             SaveSession(new SocialSession { Token = GetToken(), AvatarId = state.AvatarId });
             return state;
@@ -129,12 +129,12 @@ namespace WoWLauncher
 
         public static async Task AcceptFriendAsync(int requestId)
         {
-            using var _ = await CyberexSocialBridgeV141.PostAsync("accept_friend", new { requestId });
+            using var _ = await CyberexSocialBridge.PostAsync("accept_friend", new { requestId });
         }
 
         public static async Task RejectFriendAsync(int requestId)
         {
-            using var _ = await CyberexSocialBridgeV141.PostAsync("reject_friend", new { requestId });
+            using var _ = await CyberexSocialBridge.PostAsync("reject_friend", new { requestId });
         }
 
         public static void Logout()

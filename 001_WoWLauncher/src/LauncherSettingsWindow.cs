@@ -50,7 +50,7 @@ namespace WoWLauncher
         {
             string folder = CyberexBfaRuntime.GetGameState().Folder;
             _folder.Text = string.IsNullOrWhiteSpace(folder) ? "Ninguna carpeta seleccionada" : folder;
-            _account.Text = CyberexBfaAccountStoreV113.GetSelectedEmail() ?? "Ninguna cuenta seleccionada";
+            _account.Text = CyberexBfaAccountStore.GetSelectedEmail() ?? "Ninguna cuenta seleccionada";
         }
 
         private void ChangeFolder()

@@ -26,56 +26,56 @@ namespace WoWLauncher;
 
 public partial class MainWindow : Window
 {
-    private readonly HttpClient _liveHttpV140 = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-    private readonly List<SliderItemV90> _sliderItemsV90 = new();
-    private readonly Dictionary<string, int> _socialOfflineHitsV150 = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<LauncherAnnouncement> _maintenanceItemsV166 = new();
-    private string _maintenanceSignatureV166 = "";
+    private readonly HttpClient _liveHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
+    private readonly List<SliderItem> _sliderItems = new();
+    private readonly Dictionary<string, int> _socialOfflineHits = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<LauncherAnnouncement> _maintenanceItems = new();
+    private string _maintenanceSignature = "";
 
-    private string _socialFriendsFingerprintV141 = string.Empty;
-    private string _socialRequestsFingerprintV141 = string.Empty;
-    private readonly Dictionary<string, Window> _socialChatWindowsV141 = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, int> _socialInboxLastIncomingIdV162 = new(StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<string> _socialInboxSeededV162 = new(StringComparer.OrdinalIgnoreCase);
-    private List<SocialFriend> _socialInboxFriendsV162 = new();
+    private string _socialFriendsFingerprint = string.Empty;
+    private string _socialRequestsFingerprint = string.Empty;
+    private readonly Dictionary<string, Window> _socialChatWindows = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, int> _socialInboxLastIncomingId = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _socialInboxSeeded = new(StringComparer.OrdinalIgnoreCase);
+    private List<SocialFriend> _socialInboxFriends = new();
 
     private bool _realExit;
     private Forms.NotifyIcon? _trayIcon;
-    private bool _bfaDownloadPausedV154;
-    private bool _bfaDownloadBusyV127;
-    private CancellationTokenSource? _bfaDownloadCtsV154;
-    private bool _bfaInstalledV58;
-    private bool _socialInboxCheckingV162;
-    private System.Windows.Threading.DispatcherTimer? _socialInboxTimerV162;
-    private System.Windows.Threading.DispatcherTimer? _onlinePlayersTimerV141;
-    private int _onlinePlayersValueV141;
+    private bool _bfaDownloadPaused;
+    private bool _bfaDownloadBusy;
+    private CancellationTokenSource? _bfaDownloadCts;
+    private bool _bfaInstalled;
+    private bool _socialInboxChecking;
+    private System.Windows.Threading.DispatcherTimer? _socialInboxTimer;
+    private System.Windows.Threading.DispatcherTimer? _onlinePlayersTimer;
+    private int _onlinePlayersValue;
     private bool _bnManualMaximized;
     private Rect _bnRestoreBounds;
     private int _launcherSectionIndex;
     private bool _announcementActive;
-    private System.Windows.Threading.DispatcherTimer? _maintenanceMarqueeTimerV166;
-    private int _maintenanceIndexV166;
-    private int _maintenanceHoldTicksV166;
-    private double _maintenanceMarqueeXv166;
-    private string? _bfaSessionEmailV106;
-    private HashSet<string>? _bfaAccountsBeforeDialogV103;
-    private string? _bfaSelectedBeforeDialogV103;
-    private System.Windows.Threading.DispatcherTimer? _bfaAccountWatchTimerV103;
-    private int _bfaAccountWatchTicksV103;
-    private Button? _legacyPlayButtonV56;
-    private Button? _legacyInstallButtonV58;
-    private Button? _legacyLocateButtonV58;
+    private System.Windows.Threading.DispatcherTimer? _maintenanceMarqueeTimer;
+    private int _maintenanceIndex;
+    private int _maintenanceHoldTicks;
+    private double _maintenanceMarqueeX;
+    private string? _bfaSessionEmail;
+    private HashSet<string>? _bfaAccountsBeforeDialog;
+    private string? _bfaSelectedBeforeDialog;
+    private System.Windows.Threading.DispatcherTimer? _bfaAccountWatchTimer;
+    private int _bfaAccountWatchTicks;
+    private Button? _legacyPlayButton;
+    private Button? _legacyInstallButton;
+    private Button? _legacyLocateButton;
 
     public MainWindow()
     {
         InitializeComponent();
         if (CyberexSocialService.HasToken)
-            ShowSocialConnectedStableV152();
+            ShowSocialConnected();
         if (CyberexSocialService.HasToken)
-            ShowSocialConnectedStableV152();
+            ShowSocialConnected();
         if (CyberexSocialService.HasToken)
-            ShowSocialConnectedFromSavedSessionV150();
-        StartLiveContentRefreshV140();
+            ShowSocialConnectedFromSavedSession();
+        StartLiveContentRefresh();
         PipeKeyFix.Install();
         InitializeTray();
         RefreshAll();
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
         CloseTopMenu();
         // This clears only the selected account; saved accounts are kept, as the message below
         // tells the user.
-        CyberexBfaAccountStoreV113.ClearSelection();
+        CyberexBfaAccountStore.ClearSelection();
         RefreshAccountState();
 
         MessageBox.Show(
@@ -330,7 +330,7 @@ public partial class MainWindow : Window
 
     private void RefreshAccountState()
     {
-        var selected = GetEffectiveBfaSelectedEmailV108();
+        var selected = GetEffectiveBfaSelectedEmail();
         selectedAccountText.Text = !string.IsNullOrWhiteSpace(selected)
             ? $"Cuenta Cataclismo: {selected}"
             : "Cuenta Cataclismo: ninguna seleccionada";
@@ -411,7 +411,7 @@ public partial class MainWindow : Window
             // realmlist, and only then refresh, so RefreshGameState reads the new folder.
             CyberexBfaRuntime.SaveSelectedFolder(folder);
             CyberexBfaRuntime.RefreshDetectedExe(folder);
-            AplicarRealmlistCyberexV10(folder);
+            AplicarRealmlistCyberex(folder);
 
             RefreshGameState();
         }
@@ -461,7 +461,7 @@ public partial class MainWindow : Window
 
     private async Task LaunchGameAsync()
     {
-        var credential = CyberexBfaAccountStoreV113.GetSelectedCredential();
+        var credential = CyberexBfaAccountStore.GetSelectedCredential();
 
         // With no selected credential nothing starts and the play button state is left unchanged.
         if (credential == null)

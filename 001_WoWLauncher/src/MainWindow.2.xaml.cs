@@ -24,23 +24,23 @@ namespace WoWLauncher
 {
     public partial class MainWindow : Window
     {
-        private async Task CheckIncomingSocialMessagesV162Async()
+        private async Task CheckIncomingSocialMessagesAsync()
         {
             // Acts as a re-entrancy guard, so a timer tick that lands while a poll is still
             // awaiting returns at once instead of opening duplicate windows. Without a token there
             // is nothing to poll.
-            if (_socialInboxCheckingV162 || !CyberexSocialService.HasToken) return;
-            _socialInboxCheckingV162 = true;
+            if (_socialInboxChecking || !CyberexSocialService.HasToken) return;
+            _socialInboxChecking = true;
             try
             {
                 // Friends are deduplicated by key, ignoring case, and anyone with a chat already
                 // visible is skipped. At most 8 are polled per pass, so with 20 online friends the
                 // other 12 wait for a later pass that reaches them.
-                var onlineFriends = _socialInboxFriendsV162
+                var onlineFriends = _socialInboxFriends
                     .Where(f => f.Online && !string.IsNullOrWhiteSpace(f.BattleTag))
                     .GroupBy(FriendKey, StringComparer.OrdinalIgnoreCase)
                     .Select(g => g.First())
-                    .Where(f => !_socialChatWindowsV141.TryGetValue(FriendKey(f), out var open) || !open.IsVisible)
+                    .Where(f => !_socialChatWindows.TryGetValue(FriendKey(f), out var open) || !open.IsVisible)
                     .Take(8)
                     .ToList();
 
@@ -53,11 +53,11 @@ namespace WoWLauncher
                 {
                     try
                     {
-                        return (Friend: friend, Poll: await CyberexSocialBridgeV141.PollChatAsync(friend.BattleTag), Error: (Exception?)null);
+                        return (Friend: friend, Poll: await CyberexSocialBridge.PollChatAsync(friend.BattleTag), Error: (Exception?)null);
                     }
                     catch (Exception ex)
                     {
-                        return (Friend: friend, Poll: (CyberexChatPollV141?)null, Error: ex);
+                        return (Friend: friend, Poll: (CyberexChatPoll?)null, Error: ex);
                     }
                 }).ToArray();
 
@@ -83,33 +83,33 @@ namespace WoWLauncher
                     // The first successful poll for a friend only records the newest incoming id
                     // and opens nothing, so history that was already there when polling began
                     // never pops a window. Later polls open a chat only for ids above that mark.
-                    if (!_socialInboxSeededV162.Contains(key))
+                    if (!_socialInboxSeeded.Contains(key))
                     {
-                        _socialInboxSeededV162.Add(key);
-                        _socialInboxLastIncomingIdV162[key] = newestId;
+                        _socialInboxSeeded.Add(key);
+                        _socialInboxLastIncomingId[key] = newestId;
                         continue;
                     }
 
-                    int previous = _socialInboxLastIncomingIdV162.TryGetValue(key, out var last) ? last : 0;
+                    int previous = _socialInboxLastIncomingId.TryGetValue(key, out var last) ? last : 0;
                     // The mark only moves forward. If a later poll returns fewer messages, for
                     // example newest 40 after 57 was stored, it stays at 57, so older messages are
                     // never treated as fresh again.
-                    _socialInboxLastIncomingIdV162[key] = Math.Max(previous, newestId);
+                    _socialInboxLastIncomingId[key] = Math.Max(previous, newestId);
                     // Only the single highest fresh message matters here, because it only decides
                     // whether to surface the chat. Example: previous 12 and incoming ids 10, 13,
                     // 15 give 15, and the window is raised once.
                     var fresh = incoming.Where(m => m.Id > previous).OrderByDescending(m => m.Id).FirstOrDefault();
                     if (fresh == null) continue;
 
-                    if (_socialChatWindowsV141.TryGetValue(key, out var chat) && chat.IsVisible)
-                        BringChatToFrontV162(chat);
+                    if (_socialChatWindows.TryGetValue(key, out var chat) && chat.IsVisible)
+                        BringChatToFront(chat);
                     else
                     {
-                        // OpenSocialChatV141 registers the window in _socialChatWindowsV141, which
+                        // OpenSocialChat registers the window in _socialChatWindows, which
                         // is why the second lookup finds it and can raise it.
-                        OpenSocialChatV141(friend);
-                        if (_socialChatWindowsV141.TryGetValue(key, out var opened))
-                            BringChatToFrontV162(opened);
+                        OpenSocialChat(friend);
+                        if (_socialChatWindows.TryGetValue(key, out var opened))
+                            BringChatToFront(opened);
                     }
                 }
             }
@@ -121,11 +121,11 @@ namespace WoWLauncher
             {
                 // Always cleared, including on an early return or an exception, or polling would
                 // stay locked for the rest of the session.
-                _socialInboxCheckingV162 = false;
+                _socialInboxChecking = false;
             }
         }
 
-        private void BringChatToFrontV162(Window chat)
+        private void BringChatToFront(Window chat)
         {
             try
             {
@@ -145,10 +145,10 @@ namespace WoWLauncher
             catch { }
         }
 
-        private void OpenSocialChatV141(SocialFriend friend)
+        private void OpenSocialChat(SocialFriend friend)
         {
             var key = FriendKey(friend);
-            if (_socialChatWindowsV141.TryGetValue(key, out var old) && old.IsVisible)
+            if (_socialChatWindows.TryGetValue(key, out var old) && old.IsVisible)
             {
                 if (old.WindowState == WindowState.Minimized) old.WindowState = WindowState.Normal;
                 old.Activate();
@@ -156,67 +156,67 @@ namespace WoWLauncher
             }
 
             int avatarId = ResolveFriendAvatarId(friend);
-            var chat = new CyberexChatWindowV141(friend.DisplayName, friend.BattleTag, avatarId, friend.IsOfficialSupport, friend.Online)
+            var chat = new CyberexChatWindow(friend.DisplayName, friend.BattleTag, avatarId, friend.IsOfficialSupport, friend.Online)
             {
                 Owner = this
             };
             // Keyed with FriendKey, the same key the inbox poll uses. Both paths must agree, or a
             // chat would open twice.
-            _socialChatWindowsV141[key] = chat;
+            _socialChatWindows[key] = chat;
             // The entry is removed on close, so a later poll or click builds a new window instead
             // of reusing a closed one. The inbox skips open chats, so on close its mark moves up to
             // the last message the chat showed, and replies read there do not reopen it.
             chat.Closed += (_, _) =>
             {
-                _socialChatWindowsV141.Remove(key);
-                if (_socialInboxLastIncomingIdV162.TryGetValue(key, out var last))
-                    _socialInboxLastIncomingIdV162[key] = Math.Max(last, chat.LastMessageId);
+                _socialChatWindows.Remove(key);
+                if (_socialInboxLastIncomingId.TryGetValue(key, out var last))
+                    _socialInboxLastIncomingId[key] = Math.Max(last, chat.LastMessageId);
             };
             chat.Show();
             chat.Activate();
         }
 
-        private void StartOnlinePlayersTickerV141()
+        private void StartOnlinePlayersTicker()
         {
             // Starts at most once. Calling it again keeps the existing timer and value.
-            if (_onlinePlayersTimerV141 != null) return;
-            _onlinePlayersValueV141 = FindCurrentOnlinePlayersValueV141();
+            if (_onlinePlayersTimer != null) return;
+            _onlinePlayersValue = FindCurrentOnlinePlayersValue();
             // Only a displayed value from 50 to 350 is kept. Anything else, including 0 when no
             // labelled number is found, is replaced by a value from 120 to 279.
-            if (_onlinePlayersValueV141 < 50 || _onlinePlayersValueV141 > 350)
-                _onlinePlayersValueV141 = Random.Shared.Next(120, 280);
+            if (_onlinePlayersValue < 50 || _onlinePlayersValue > 350)
+                _onlinePlayersValue = Random.Shared.Next(120, 280);
 
-            _onlinePlayersTimerV141 = new DispatcherTimer();
-            _onlinePlayersTimerV141.Tick += (_, _) =>
+            _onlinePlayersTimer = new DispatcherTimer();
+            _onlinePlayersTimer.Tick += (_, _) =>
             {
                 // Random.Next has an exclusive upper bound, so the step is between -14 and 14. A 0
                 // is turned into ±3, so every tick changes the number.
                 var delta = Random.Shared.Next(-14, 15);
                 if (delta == 0) delta = Random.Shared.Next(0, 2) == 0 ? -3 : 3;
                 // Clamped to the same 50..350 window that the TextBlock search accepts. A value
-                // outside it would stop UpdateOnlinePlayersVisualV141 from finding its own
+                // outside it would stop UpdateOnlinePlayersVisual from finding its own
                 // TextBlock on the next tick.
-                _onlinePlayersValueV141 = Math.Clamp(_onlinePlayersValueV141 + delta, 50, 350);
-                UpdateOnlinePlayersVisualV141(_onlinePlayersValueV141);
+                _onlinePlayersValue = Math.Clamp(_onlinePlayersValue + delta, 50, 350);
+                UpdateOnlinePlayersVisual(_onlinePlayersValue);
                 // Each tick picks the next delay, from 18 to 40 s. The first delay, set below, is
                 // from 15 to 30 s.
-                _onlinePlayersTimerV141.Interval = TimeSpan.FromSeconds(Random.Shared.Next(18, 41));
+                _onlinePlayersTimer.Interval = TimeSpan.FromSeconds(Random.Shared.Next(18, 41));
             };
-            _onlinePlayersTimerV141.Interval = TimeSpan.FromSeconds(Random.Shared.Next(15, 31));
-            _onlinePlayersTimerV141.Start();
-            UpdateOnlinePlayersVisualV141(_onlinePlayersValueV141);
+            _onlinePlayersTimer.Interval = TimeSpan.FromSeconds(Random.Shared.Next(15, 31));
+            _onlinePlayersTimer.Start();
+            UpdateOnlinePlayersVisual(_onlinePlayersValue);
         }
 
-        private int FindCurrentOnlinePlayersValueV141()
+        private int FindCurrentOnlinePlayersValue()
         {
             try
             {
-                foreach (var tb in FindVisualChildrenV56<System.Windows.Controls.TextBlock>(this))
+                foreach (var tb in FindVisualChildren<System.Windows.Controls.TextBlock>(this))
                 {
                     var raw = (tb.Text ?? "").Trim();
                     // The count TextBlock is found by content: an integer from 50 to 350 with a
                     // "Jugadores online" label within four ancestor levels.
-                    if (int.TryParse(raw, out var n) && n >= 50 && n <= 350 && HasSiblingLabelV141(tb, "Jugadores online"))
+                    if (int.TryParse(raw, out var n) && n >= 50 && n <= 350 && HasSiblingLabel(tb, "Jugadores online"))
                         return n;
                 }
             }
@@ -224,14 +224,14 @@ namespace WoWLauncher
             return 0;
         }
 
-        private void UpdateOnlinePlayersVisualV141(int value)
+        private void UpdateOnlinePlayersVisual(int value)
         {
             try
             {
-                foreach (var tb in FindVisualChildrenV56<System.Windows.Controls.TextBlock>(this))
+                foreach (var tb in FindVisualChildren<System.Windows.Controls.TextBlock>(this))
                 {
                     var raw = (tb.Text ?? "").Trim();
-                    if (int.TryParse(raw, out var n) && n >= 50 && n <= 350 && HasSiblingLabelV141(tb, "Jugadores online"))
+                    if (int.TryParse(raw, out var n) && n >= 50 && n <= 350 && HasSiblingLabel(tb, "Jugadores online"))
                     {
                         tb.Text = value.ToString();
                         return;
@@ -241,7 +241,7 @@ namespace WoWLauncher
             catch { }
         }
 
-        private static bool HasSiblingLabelV141(DependencyObject element, string label)
+        private static bool HasSiblingLabel(DependencyObject element, string label)
         {
             try
             {
@@ -250,7 +250,7 @@ namespace WoWLauncher
                 // Example: value → StackPanel → Border, and the label is found under the Border.
                 for (int depth = 0; depth < 4 && parent != null; depth++, parent = System.Windows.Media.VisualTreeHelper.GetParent(parent))
                 {
-                    foreach (var tb in FindVisualChildrenV56<System.Windows.Controls.TextBlock>(parent))
+                    foreach (var tb in FindVisualChildren<System.Windows.Controls.TextBlock>(parent))
                     {
                         if (string.Equals((tb.Text ?? "").Trim(), label, StringComparison.OrdinalIgnoreCase)) return true;
                     }
@@ -342,7 +342,7 @@ namespace WoWLauncher
                 // Saves the current bounds so the second click can restore them, then fills the
                 // work area of the current monitor rather than using WindowState.Maximized.
                 _bnRestoreBounds = new Rect(Left, Top, ActualWidth, ActualHeight);
-                var wa = GetCurrentMonitorWorkAreaV142();
+                var wa = GetCurrentMonitorWorkArea();
                 WindowState = WindowState.Normal;
                 Left = wa.Left; Top = wa.Top; Width = wa.Width; Height = wa.Height;
                 MaxWidth = double.PositiveInfinity; MaxHeight = double.PositiveInfinity;
@@ -376,21 +376,21 @@ namespace WoWLauncher
             try { Process.Start(new ProcessStartInfo { FileName = "https://www.game-portal.example/", UseShellExecute = true }); } catch { }
         }
 
-        private void BnMainMenuV79_Click(object sender, RoutedEventArgs e)
+        private void BnMainMenu_Click(object sender, RoutedEventArgs e)
         {
-            if (bnMainMenuPopupV79 != null)
-                bnMainMenuPopupV79.IsOpen = !bnMainMenuPopupV79.IsOpen;
+            if (bnMainMenuPopup != null)
+                bnMainMenuPopup.IsOpen = !bnMainMenuPopup.IsOpen;
         }
 
-        private void BnMainMenuLogoutV79_Click(object sender, RoutedEventArgs e)
+        private void BnMainMenuLogout_Click(object sender, RoutedEventArgs e)
         {
-            if (bnMainMenuPopupV79 != null) bnMainMenuPopupV79.IsOpen = false;
+            if (bnMainMenuPopup != null) bnMainMenuPopup.IsOpen = false;
             SocialLogout_Click(sender, e);
         }
 
-        private void BnMainMenuExitV79_Click(object sender, RoutedEventArgs e)
+        private void BnMainMenuExit_Click(object sender, RoutedEventArgs e)
         {
-            if (bnMainMenuPopupV79 != null) bnMainMenuPopupV79.IsOpen = false;
+            if (bnMainMenuPopup != null) bnMainMenuPopup.IsOpen = false;
             System.Windows.Application.Current.Shutdown();
         }
 
@@ -433,36 +433,36 @@ namespace WoWLauncher
             pageTienda.Visibility = isTienda ? Visibility.Visible : Visibility.Collapsed;
             pagePanel.Visibility = isPanel ? Visibility.Visible : Visibility.Collapsed;
 
-            bfaQuickLaunchV56.Visibility = Visibility.Collapsed;
-            bfaBottomLaunchV58.Visibility = isInicio ? Visibility.Visible : Visibility.Collapsed;
+            bfaQuickLaunch.Visibility = Visibility.Collapsed;
+            bfaBottomLaunch.Visibility = isInicio ? Visibility.Visible : Visibility.Collapsed;
 
             SetNavVisual(navInicioText, navInicioUnderline, isInicio);
             SetNavVisual(navBugtrackerText, navBugtrackerUnderline, isBug);
             SetNavVisual(navTiendaText, navTiendaUnderline, isTienda);
             SetNavVisual(navPanelText, navPanelUnderline, isPanel);
 
-            navBackV56.IsEnabled = _launcherSectionIndex > 0;
-            navForwardV56.IsEnabled = _launcherSectionIndex < LauncherSections.Length - 1;
+            navBack.IsEnabled = _launcherSectionIndex > 0;
+            navForward.IsEnabled = _launcherSectionIndex < LauncherSections.Length - 1;
 
             // The banner shows only on the home section and only while announcements are active.
             // The marquee tick checks the same conditions.
             maintenanceBanner.Visibility = isInicio && _announcementActive ? Visibility.Visible : Visibility.Collapsed;
             if (isInicio)
             {
-                newsSliderV90.Visibility = Visibility.Visible;
+                newsSlider.Visibility = Visibility.Visible;
 
                 // The slider timer runs only when there is more than one item to rotate.
-                if (_sliderItemsV90.Count > 1)
-                    StartSliderTimerV90();
+                if (_sliderItems.Count > 1)
+                    StartSliderTimer();
                 else
-                    StopSliderTimerV90();
+                    StopSliderTimer();
             }
             else
             {
-                newsSliderV90.Visibility = Visibility.Collapsed;
-                newsSliderPrevV90.Visibility = Visibility.Collapsed;
-                newsSliderNextV90.Visibility = Visibility.Collapsed;
-                StopSliderTimerV90();
+                newsSlider.Visibility = Visibility.Collapsed;
+                newsSliderPrev.Visibility = Visibility.Collapsed;
+                newsSliderNext.Visibility = Visibility.Collapsed;
+                StopSliderTimer();
             }
             if (isPanel)
                 RefreshPanelAccountInfo();
@@ -492,40 +492,40 @@ namespace WoWLauncher
                 // leaves the current item and scroll position alone. Any edit restarts from the
                 // current index.
                 var signature = string.Join("||", safeItems.Select(x => $"{x.Id}:{x.Level}:{x.Message}"));
-                var changed = !string.Equals(_maintenanceSignatureV166, signature, StringComparison.Ordinal);
+                var changed = !string.Equals(_maintenanceSignature, signature, StringComparison.Ordinal);
 
                 _announcementActive = safeItems.Count > 0;
                 // With no announcements the list and signature are cleared, so a later identical
                 // set counts as changed and gets applied again.
                 if (!_announcementActive)
                 {
-                    _maintenanceItemsV166.Clear();
-                    _maintenanceSignatureV166 = "";
+                    _maintenanceItems.Clear();
+                    _maintenanceSignature = "";
                     maintenanceBanner.Visibility = Visibility.Collapsed;
-                    if (_maintenanceMarqueeTimerV166 != null)
-                        _maintenanceMarqueeTimerV166.Stop();
+                    if (_maintenanceMarqueeTimer != null)
+                        _maintenanceMarqueeTimer.Stop();
                     return;
                 }
 
                 if (changed)
                 {
-                    _maintenanceItemsV166.Clear();
-                    _maintenanceItemsV166.AddRange(safeItems);
-                    _maintenanceSignatureV166 = signature;
+                    _maintenanceItems.Clear();
+                    _maintenanceItems.AddRange(safeItems);
+                    _maintenanceSignature = signature;
 
                     // Keeps the index in range when the new list is shorter. Example: index 3 with
                     // 2 items becomes 0.
-                    if (_maintenanceIndexV166 >= _maintenanceItemsV166.Count)
-                        _maintenanceIndexV166 = 0;
+                    if (_maintenanceIndex >= _maintenanceItems.Count)
+                        _maintenanceIndex = 0;
 
-                    ApplyMaintenanceItemV166(_maintenanceItemsV166[_maintenanceIndexV166], resetPosition: true);
+                    ApplyMaintenanceItem(_maintenanceItems[_maintenanceIndex], resetPosition: true);
                 }
 
                 // Index 0 is the home section.
                 maintenanceBanner.Visibility = (_launcherSectionIndex == 0)
                     ? Visibility.Visible
                     : Visibility.Collapsed;
-                StartMaintenanceMarqueeV166();
+                StartMaintenanceMarquee();
             }
             catch
             {
@@ -533,7 +533,7 @@ namespace WoWLauncher
             }
         }
 
-        private void ApplyMaintenanceItemV166(LauncherAnnouncement announcement, bool resetPosition)
+        private void ApplyMaintenanceItem(LauncherAnnouncement announcement, bool resetPosition)
         {
             maintenanceText.Text = announcement.Message ?? "";
 
@@ -558,24 +558,24 @@ namespace WoWLauncher
 
             if (resetPosition)
             {
-                _maintenanceHoldTicksV166 = 0;
+                _maintenanceHoldTicks = 0;
                 // Runs at Loaded priority so the viewport has a measured width. If it still reads
                 // 1 or less, 800 is used. The text starts 8 px past the right edge.
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    var w = maintenanceViewportV166.ActualWidth;
+                    var w = maintenanceViewport.ActualWidth;
                     if (w <= 1) w = 800;
-                    _maintenanceMarqueeXv166 = w + 8;
-                    maintenanceTextTranslateV166.X = _maintenanceMarqueeXv166;
+                    _maintenanceMarqueeX = w + 8;
+                    maintenanceTextTranslate.X = _maintenanceMarqueeX;
                 }), System.Windows.Threading.DispatcherPriority.Loaded);
             }
         }
 
-        private void StartMaintenanceMarqueeV166()
+        private void StartMaintenanceMarquee()
         {
-            if (_maintenanceMarqueeTimerV166 == null)
+            if (_maintenanceMarqueeTimer == null)
             {
-                _maintenanceMarqueeTimerV166 = new System.Windows.Threading.DispatcherTimer
+                _maintenanceMarqueeTimer = new System.Windows.Threading.DispatcherTimer
                 {
                     Interval = TimeSpan.FromMilliseconds(28)
                 };
@@ -583,19 +583,19 @@ namespace WoWLauncher
 
             // Removing the handler before adding it keeps a single subscription, however often
             // this is called.
-            _maintenanceMarqueeTimerV166.Tick -= MaintenanceMarqueeV166_Tick;
-            _maintenanceMarqueeTimerV166.Tick += MaintenanceMarqueeV166_Tick;
-            _maintenanceMarqueeTimerV166.Stop();
+            _maintenanceMarqueeTimer.Tick -= MaintenanceMarquee_Tick;
+            _maintenanceMarqueeTimer.Tick += MaintenanceMarquee_Tick;
+            _maintenanceMarqueeTimer.Stop();
             if (_announcementActive && _launcherSectionIndex == 0)
-                _maintenanceMarqueeTimerV166.Start();
+                _maintenanceMarqueeTimer.Start();
         }
 
-        private void MaintenanceMarqueeV166_Tick(object? sender, EventArgs e)
+        private void MaintenanceMarquee_Tick(object? sender, EventArgs e)
         {
             if (!_announcementActive || _launcherSectionIndex != 0 || maintenanceBanner.Visibility != System.Windows.Visibility.Visible)
                 return;
 
-            var viewportW = maintenanceViewportV166.ActualWidth;
+            var viewportW = maintenanceViewport.ActualWidth;
             var textW = maintenanceText.ActualWidth;
             if (viewportW <= 1 || textW <= 1)
                 return;
@@ -603,51 +603,51 @@ namespace WoWLauncher
             // Si un comunicado corto cabe, lo mantenemos visible un rato y luego pasa al siguiente.
             if (textW <= viewportW - 8)
             {
-                maintenanceTextTranslateV166.X = 0;
-                _maintenanceHoldTicksV166++;
+                maintenanceTextTranslate.X = 0;
+                _maintenanceHoldTicks++;
                 // At 28 ms per tick, 180 ticks holds short text for about 5 seconds.
-                if (_maintenanceHoldTicksV166 >= 180)
-                    NextMaintenanceItemV166();
+                if (_maintenanceHoldTicks >= 180)
+                    NextMaintenanceItem();
                 return;
             }
 
             // The hold counter is reset while the text is still scrolling, so it only counts ticks
             // after the text has fully left the left edge.
-            if (_maintenanceMarqueeXv166 >= -(textW + 24))
-                _maintenanceHoldTicksV166 = 0;
+            if (_maintenanceMarqueeX >= -(textW + 24))
+                _maintenanceHoldTicks = 0;
 
             // Moves 1.55 px per 28 ms tick, which is roughly 55 px per second.
-            _maintenanceMarqueeXv166 -= 1.55;
-            maintenanceTextTranslateV166.X = _maintenanceMarqueeXv166;
+            _maintenanceMarqueeX -= 1.55;
+            maintenanceTextTranslate.X = _maintenanceMarqueeX;
 
-            if (_maintenanceMarqueeXv166 < -(textW + 24))
+            if (_maintenanceMarqueeX < -(textW + 24))
             {
-                _maintenanceHoldTicksV166++;
+                _maintenanceHoldTicks++;
                 // Waits about 1.5 s, which is 55 ticks, once the text is fully off screen before
                 // advancing.
-                if (_maintenanceHoldTicksV166 >= 55)
-                    NextMaintenanceItemV166();
+                if (_maintenanceHoldTicks >= 55)
+                    NextMaintenanceItem();
             }
         }
 
-        private void NextMaintenanceItemV166()
+        private void NextMaintenanceItem()
         {
-            if (_maintenanceItemsV166.Count == 0)
+            if (_maintenanceItems.Count == 0)
                 return;
 
             // Wraps to the first announcement after the last one.
-            _maintenanceIndexV166 = (_maintenanceIndexV166 + 1) % _maintenanceItemsV166.Count;
-            ApplyMaintenanceItemV166(_maintenanceItemsV166[_maintenanceIndexV166], resetPosition: true);
+            _maintenanceIndex = (_maintenanceIndex + 1) % _maintenanceItems.Count;
+            ApplyMaintenanceItem(_maintenanceItems[_maintenanceIndex], resetPosition: true);
         }
 
-        private HashSet<string> GetBfaAccountEmailsV103()
+        private HashSet<string> GetBfaAccountEmails()
         {
             try
             {
                 // Empty emails are skipped and duplicates merge ignoring case. A failure while
                 // reading yields an empty set.
                 return new HashSet<string>(
-                    CyberexBfaAccountStoreV113.GetAccounts()
+                    CyberexBfaAccountStore.GetAccounts()
                         .Select(a => a.Email)
                         .Where(x => !string.IsNullOrWhiteSpace(x)),
                     StringComparer.OrdinalIgnoreCase);

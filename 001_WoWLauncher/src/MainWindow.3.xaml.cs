@@ -27,7 +27,7 @@ namespace WoWLauncher
         /// static methods, then static properties and fields. Each attempt fails on its own without
         /// stopping the rest, and the whole method never throws.
         /// </summary>
-        private void SelectBfaAccountCompatV103(string email)
+        private void SelectBfaAccountCompat(string email)
         {
             if (string.IsNullOrWhiteSpace(email))
             {
@@ -40,24 +40,24 @@ namespace WoWLauncher
             {
                 // The session copy is set first, so the selection survives even if every later
                 // step fails.
-                _bfaSessionEmailV106 = email;
+                _bfaSessionEmail = email;
 
 
                 try
                 {
-                    // This marker file lets the choice survive a restart. ReadBfaActiveMarkerV106
+                    // This marker file lets the choice survive a restart. ReadBfaActiveMarker
                     // reads the same path, so both paths must change together.
-                    string markerPathV106 = System.IO.Path.Combine(
+                    string markerPath = System.IO.Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                         "LanbeRex",
                         "bfa_active_account_v105.txt");
-                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(markerPathV106));
-                    System.IO.File.WriteAllText(markerPathV106, email);
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(markerPath));
+                    System.IO.File.WriteAllText(markerPath, email);
                 }
                 catch { }
                 // Only static members are searched, and every call, get and set below passes a
                 // null target.
-                Type storeType = typeof(CyberexBfaAccountStoreV113);
+                Type storeType = typeof(CyberexBfaAccountStore);
                 System.Reflection.BindingFlags flags =
                     System.Reflection.BindingFlags.Static |
                     System.Reflection.BindingFlags.Public |
@@ -70,7 +70,7 @@ namespace WoWLauncher
                     // The matching account object is looked up once so members typed to the
                     // account class can receive it. It stays null when no saved account has this
                     // email, and then only string-typed members are set.
-                    selectedAccountObject = CyberexBfaAccountStoreV113.GetAccounts()
+                    selectedAccountObject = CyberexBfaAccountStore.GetAccounts()
                         .FirstOrDefault(a =>
                             string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
                 }
@@ -220,21 +220,21 @@ namespace WoWLauncher
         /// Returns null when the file is missing or unreadable, or when its text has no "@". A
         /// malformed marker therefore counts as no selection.
         /// </summary>
-        private string ReadBfaActiveMarkerV106()
+        private string ReadBfaActiveMarker()
         {
             try
             {
-                string markerPathV106 = System.IO.Path.Combine(
+                string markerPath = System.IO.Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "LanbeRex",
                     "bfa_active_account_v105.txt");
 
-                if (!System.IO.File.Exists(markerPathV106))
+                if (!System.IO.File.Exists(markerPath))
                 {
                     return null;
                 }
 
-                string value = System.IO.File.ReadAllText(markerPathV106).Trim();
+                string value = System.IO.File.ReadAllText(markerPath).Trim();
 
                 return string.IsNullOrWhiteSpace(value) || !value.Contains("@")
                     ? null
@@ -250,11 +250,11 @@ namespace WoWLauncher
         /// Resolution order is the store's active email, then the in-memory session email, then the
         /// marker file. The first one that is not blank wins.
         /// </summary>
-        private string GetEffectiveBfaSelectedEmailV108()
+        private string GetEffectiveBfaSelectedEmail()
         {
             try
             {
-                string storeEmail = GetStoreActiveEmailV143();
+                string storeEmail = GetStoreActiveEmail();
 
                 if (!string.IsNullOrWhiteSpace(storeEmail))
                 {
@@ -262,9 +262,9 @@ namespace WoWLauncher
 
                     // When the store reports a different account than the session holds, it is
                     // persisted before returning, so the marker follows the store.
-                    if (!string.Equals(storeEmail, _bfaSessionEmailV106, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(storeEmail, _bfaSessionEmail, StringComparison.OrdinalIgnoreCase))
                     {
-                        PersistEffectiveBfaAccountV143(storeEmail);
+                        PersistEffectiveBfaAccount(storeEmail);
                     }
 
                     return storeEmail;
@@ -274,21 +274,21 @@ namespace WoWLauncher
             {
             }
 
-            if (!string.IsNullOrWhiteSpace(_bfaSessionEmailV106))
+            if (!string.IsNullOrWhiteSpace(_bfaSessionEmail))
             {
-                return _bfaSessionEmailV106.Trim();
+                return _bfaSessionEmail.Trim();
             }
 
             try
             {
-                string markerEmail = ReadBfaActiveMarkerV106();
+                string markerEmail = ReadBfaActiveMarker();
 
                 if (!string.IsNullOrWhiteSpace(markerEmail))
                 {
                     // A value recovered from the marker is cached in the session field, so later
                     // calls return it without reading the file again.
-                    _bfaSessionEmailV106 = markerEmail.Trim();
-                    return _bfaSessionEmailV106;
+                    _bfaSessionEmail = markerEmail.Trim();
+                    return _bfaSessionEmail;
                 }
             }
             catch
@@ -298,98 +298,98 @@ namespace WoWLauncher
             return null;
         }
 
-        private static string? GetStoreActiveEmailV143() => CyberexBfaAccountStoreV113.GetSelectedEmail();
+        private static string? GetStoreActiveEmail() => CyberexBfaAccountStore.GetSelectedEmail();
 
         /// <summary>
         /// The session email and the marker file follow the store's email.
         /// </summary>
-        private void PersistEffectiveBfaAccountV143(string email) => SelectBfaAccountCompatV103(email);
+        private void PersistEffectiveBfaAccount(string email) => SelectBfaAccountCompat(email);
 
         /// <summary>
         /// Snapshots the saved accounts and the current selection before an account dialog opens,
         /// then polls for changes while the dialog runs.
         /// </summary>
-        private void BeginBfaAccountWatchV103()
+        private void BeginBfaAccountWatch()
         {
             try
             {
                 // The baseline must be taken before the dialog opens. Any email that appears later
                 // is treated as newly created.
-                _bfaAccountsBeforeDialogV103 = GetBfaAccountEmailsV103();
-                _bfaSelectedBeforeDialogV103 = GetEffectiveBfaSelectedEmailV108();
+                _bfaAccountsBeforeDialog = GetBfaAccountEmails();
+                _bfaSelectedBeforeDialog = GetEffectiveBfaSelectedEmail();
 
-                if (string.IsNullOrWhiteSpace(_bfaSessionEmailV106) &&
-                    !string.IsNullOrWhiteSpace(_bfaSelectedBeforeDialogV103))
+                if (string.IsNullOrWhiteSpace(_bfaSessionEmail) &&
+                    !string.IsNullOrWhiteSpace(_bfaSelectedBeforeDialog))
                 {
-                    _bfaSessionEmailV106 = _bfaSelectedBeforeDialogV103.Trim();
+                    _bfaSessionEmail = _bfaSelectedBeforeDialog.Trim();
                 }
             }
             catch
             {
                 // If the snapshot fails, the baseline is an empty set, so every existing account
                 // would look new on the first tick.
-                _bfaAccountsBeforeDialogV103 =
+                _bfaAccountsBeforeDialog =
                     new System.Collections.Generic.HashSet<string>(
                         StringComparer.OrdinalIgnoreCase);
 
-                _bfaSelectedBeforeDialogV103 = null;
+                _bfaSelectedBeforeDialog = null;
             }
 
             // Stopping the previous timer keeps two watches from running at once when the buttons
             // are clicked repeatedly.
-            _bfaAccountWatchTimerV103?.Stop();
-            _bfaAccountWatchTicksV103 = 0;
+            _bfaAccountWatchTimer?.Stop();
+            _bfaAccountWatchTicks = 0;
 
             // 350 ms per tick and a stop after 120 ticks give a watch of about 42 seconds (120 ×
             // 0.35 s).
-            _bfaAccountWatchTimerV103 = new System.Windows.Threading.DispatcherTimer
+            _bfaAccountWatchTimer = new System.Windows.Threading.DispatcherTimer
             {
                 Interval = TimeSpan.FromMilliseconds(350)
             };
 
-            _bfaAccountWatchTimerV103.Tick += (s, ev) =>
+            _bfaAccountWatchTimer.Tick += (s, ev) =>
             {
-                _bfaAccountWatchTicksV103++;
+                _bfaAccountWatchTicks++;
 
                 string selected =
-                    GetEffectiveBfaSelectedEmailV108();
+                    GetEffectiveBfaSelectedEmail();
 
                 // A resolved selection always wins, and the new-account scan below runs only when
                 // no selection can be resolved.
                 if (!string.IsNullOrWhiteSpace(selected))
                 {
                     selected = selected.Trim();
-                    _bfaSessionEmailV106 = selected;
+                    _bfaSessionEmail = selected;
 
                     // The selection is pushed back into the store and the UI is refreshed on every
                     // tick while one exists, not only when it changes.
-                    SelectBfaAccountCompatV103(selected);
+                    SelectBfaAccountCompat(selected);
                     RefreshPanelAccountInfo();
-                    RefreshBfaLaunchPanelV58();
+                    RefreshBfaLaunchPanel();
 
                     if (!string.Equals(
                             selected,
-                            _bfaSelectedBeforeDialogV103,
+                            _bfaSelectedBeforeDialog,
                             StringComparison.OrdinalIgnoreCase))
                     {
-                        _bfaSelectedBeforeDialogV103 = selected;
+                        _bfaSelectedBeforeDialog = selected;
                     }
                 }
                 else
                 {
                     System.Collections.Generic.HashSet<string> current =
-                        GetBfaAccountEmailsV103();
+                        GetBfaAccountEmails();
 
                     foreach (string email in current)
                     {
                         // The first email missing from the baseline is adopted, and the rest are
                         // left alone. The baseline is not updated, so the same email is picked
                         // again on later ticks.
-                        if (!_bfaAccountsBeforeDialogV103.Contains(email))
+                        if (!_bfaAccountsBeforeDialog.Contains(email))
                         {
-                            _bfaSessionEmailV106 = email.Trim();
+                            _bfaSessionEmail = email.Trim();
 
-                            SelectBfaAccountCompatV103(email);
+                            SelectBfaAccountCompat(email);
                             RefreshPanelAccountInfo();
 
                             break;
@@ -397,38 +397,38 @@ namespace WoWLauncher
                     }
                 }
 
-                if (_bfaAccountWatchTicksV103 >= 120)
+                if (_bfaAccountWatchTicks >= 120)
                 {
-                    _bfaAccountWatchTimerV103.Stop();
+                    _bfaAccountWatchTimer.Stop();
                 }
             };
 
-            _bfaAccountWatchTimerV103.Start();
+            _bfaAccountWatchTimer.Start();
         }
 
         private void PanelCreateAccount_Click(object sender, RoutedEventArgs e)
         {
             // The watch starts before the dialog call. If the dialog is modal, the timer still
             // ticks on the dispatcher while it is open.
-            BeginBfaAccountWatchV103();
+            BeginBfaAccountWatch();
             CreateAccount_Click(sender, e);
         }
 
         private void PanelManageAccounts_Click(object sender, RoutedEventArgs e)
         {
-            BeginBfaAccountWatchV103();
+            BeginBfaAccountWatch();
             ManageAccounts_Click(sender, e);
         }
 
         private void PanelSwitchAccount_Click(object sender, RoutedEventArgs e)
         {
-            BeginBfaAccountWatchV103();
+            BeginBfaAccountWatch();
             ManageAccounts_Click(sender, e);
         }
 
         private void PanelAccountRecords_Click(object sender, RoutedEventArgs e)
         {
-            BeginBfaAccountWatchV103();
+            BeginBfaAccountWatch();
             ManageAccounts_Click(sender, e);
         }
 
@@ -451,17 +451,17 @@ namespace WoWLauncher
             try
             {
                 System.Collections.Generic.List<
-                    CyberexBfaAccountStoreV113.Account> accounts =
-                        CyberexBfaAccountStoreV113.GetAccounts();
+                    CyberexBfaAccountStore.Account> accounts =
+                        CyberexBfaAccountStore.GetAccounts();
 
                 bool hasAccounts = accounts.Count > 0;
 
                 string selectedEmail =
-                    GetEffectiveBfaSelectedEmailV108();
+                    GetEffectiveBfaSelectedEmail();
 
                 if (!string.IsNullOrWhiteSpace(selectedEmail))
                 {
-                    _bfaSessionEmailV106 = selectedEmail.Trim();
+                    _bfaSessionEmail = selectedEmail.Trim();
                 }
 
 
@@ -469,9 +469,9 @@ namespace WoWLauncher
                 // the selection and is written to the store.
                 if (hasAccounts && string.IsNullOrWhiteSpace(selectedEmail))
                 {
-                    _bfaSessionEmailV106 = accounts[0].Email;
-                    SelectBfaAccountCompatV103(accounts[0].Email);
-                    selectedEmail = _bfaSessionEmailV106;
+                    _bfaSessionEmail = accounts[0].Email;
+                    SelectBfaAccountCompat(accounts[0].Email);
+                    selectedEmail = _bfaSessionEmail;
                 }
 
                 // If the selection cannot be resolved, the first saved account's email is shown as
@@ -488,41 +488,41 @@ namespace WoWLauncher
                         ? $"{count} cuenta(s) guardada(s)"
                         : string.Empty;
 
-                panelAccountSummaryV102.Visibility =
+                panelAccountSummary.Visibility =
                     hasAccounts
                         ? System.Windows.Visibility.Visible
                         : System.Windows.Visibility.Collapsed;
 
-                panelManageAccountsButtonV102.Visibility =
+                panelManageAccountsButton.Visibility =
                     hasAccounts
                         ? System.Windows.Visibility.Visible
                         : System.Windows.Visibility.Collapsed;
 
-                panelCreateAccountButtonV102.Visibility =
+                panelCreateAccountButton.Visibility =
                     System.Windows.Visibility.Visible;
 
-                panelAccountRecordsButtonV102.Visibility =
+                panelAccountRecordsButton.Visibility =
                     System.Windows.Visibility.Collapsed;
 
 
                 // Both branches give Left, so the alignment is the same with or without accounts.
-                panelCreateAccountButtonV102.HorizontalAlignment =
+                panelCreateAccountButton.HorizontalAlignment =
                     hasAccounts
                         ? System.Windows.HorizontalAlignment.Left
                         : System.Windows.HorizontalAlignment.Left;
             }
             catch
             {
-                panelAccountSummaryV102.Visibility =
+                panelAccountSummary.Visibility =
                     System.Windows.Visibility.Collapsed;
 
-                panelManageAccountsButtonV102.Visibility =
+                panelManageAccountsButton.Visibility =
                     System.Windows.Visibility.Collapsed;
 
-                panelAccountRecordsButtonV102.Visibility =
+                panelAccountRecordsButton.Visibility =
                     System.Windows.Visibility.Collapsed;
 
-                panelCreateAccountButtonV102.Visibility =
+                panelCreateAccountButton.Visibility =
                     System.Windows.Visibility.Visible;
 
                 panelSelectedAccountText.Text =
@@ -634,7 +634,7 @@ namespace WoWLauncher
                         // of the current monitor's work area.
                         this.Top =
                             Math.Max(
-                                GetCurrentMonitorWorkAreaV142().Top,
+                                GetCurrentMonitorWorkArea().Top,
                                 screenPoint.Y - 22);
 
                         // The flag must be cleared before DragMove, or the next click would
@@ -658,21 +658,21 @@ namespace WoWLauncher
         /// Finds older buttons by their visible label. The first match for each role is kept, and
         /// the panel's own launch and locate buttons are skipped.
         /// </summary>
-        private void LocateLegacyBfaActionsV58()
+        private void LocateLegacyBfaActions()
         {
-            _legacyPlayButtonV56 = null;
-            _legacyInstallButtonV58 = null;
-            _legacyLocateButtonV58 = null;
+            _legacyPlayButton = null;
+            _legacyInstallButton = null;
+            _legacyLocateButton = null;
 
             try
             {
-                foreach (Button button in FindVisualChildrenV56<Button>(this))
+                foreach (Button button in FindVisualChildren<Button>(this))
                 {
                     string label = ((button.Content)?.ToString() ?? string.Empty).Trim();
 
                     // Without this skip, the panel's own buttons, whose labels are "JUGAR" or
                     // contain "BUSCAR", would be picked as the legacy ones.
-                    if (object.ReferenceEquals(button, bfaLaunchActionV58) || object.ReferenceEquals(button, bfaLocateV58))
+                    if (object.ReferenceEquals(button, bfaLaunchAction) || object.ReferenceEquals(button, bfaLocate))
                     {
                         continue;
                     }
@@ -680,26 +680,26 @@ namespace WoWLauncher
                     if (string.Equals(label, "JUGAR", StringComparison.OrdinalIgnoreCase) ||
                         string.Equals(label, "PLAY", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (_legacyPlayButtonV56 == null)
+                        if (_legacyPlayButton == null)
                         {
-                            _legacyPlayButtonV56 = button;
+                            _legacyPlayButton = button;
                         }
                     }
                     else if (label.IndexOf("DESCARGAR", StringComparison.OrdinalIgnoreCase) >= 0 ||
                              string.Equals(label, "INSTALAR", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (_legacyInstallButtonV58 == null)
+                        if (_legacyInstallButton == null)
                         {
-                            _legacyInstallButtonV58 = button;
+                            _legacyInstallButton = button;
                         }
                     }
                     else if (label.IndexOf("UBICAR", StringComparison.OrdinalIgnoreCase) >= 0 ||
                              label.IndexOf("CAMBIAR CARPETA", StringComparison.OrdinalIgnoreCase) >= 0 ||
                              label.IndexOf("BUSCAR", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        if (_legacyLocateButtonV58 == null)
+                        if (_legacyLocateButton == null)
                         {
-                            _legacyLocateButtonV58 = button;
+                            _legacyLocateButton = button;
                         }
                     }
                 }
@@ -710,16 +710,16 @@ namespace WoWLauncher
 
             // The installed flag comes from the saved path or from visible path text, not from the
             // buttons found above.
-            _bfaInstalledV58 = FindBfaGameRootV80() != null;
+            _bfaInstalled = FindBfaGameRootV80() != null;
         }
 
-        private void RefreshBfaLaunchPanelV58()
+        private void RefreshBfaLaunchPanel()
         {
-            LocateLegacyBfaActionsV58();
+            LocateLegacyBfaActions();
 
-            bfaLaunchActionV58.Content = _bfaInstalledV58 ? "JUGAR" : "DESCARGAR";
-            bfaLaunchAccountV58.Text = "Cataclismo 4.3.4";
-            bfaLocateV58.Content = _bfaInstalledV58
+            bfaLaunchAction.Content = _bfaInstalled ? "JUGAR" : "DESCARGAR";
+            bfaLaunchAccount.Text = "Cataclismo 4.3.4";
+            bfaLocate.Content = _bfaInstalled
                 ? "Cambiar instalación"
                 : "¿Ya está instalado? Buscar el juego";
         }
@@ -728,11 +728,11 @@ namespace WoWLauncher
         /// Writes the selected email into WTF\Config.wtf as accountName. Returns false, after
         /// showing a message, when there is no selection or no folder, or when the write fails.
         /// </summary>
-        private bool PrepareBfaAccountConfigV64()
+        private bool PrepareBfaAccountConfig()
         {
             try
             {
-                string selectedEmail = GetEffectiveBfaSelectedEmailV108() ?? string.Empty;
+                string selectedEmail = GetEffectiveBfaSelectedEmail() ?? string.Empty;
 
                 selectedEmail = selectedEmail.Trim();
 
@@ -826,49 +826,49 @@ namespace WoWLauncher
         /// the selection, pick the executable, prepare the realm list, clear the cache, start the
         /// game, and finally start the auto-login.
         /// </summary>
-        private void BfaLaunchActionV58_Click(object sender, RoutedEventArgs e)
+        private void BfaLaunchAction_Click(object sender, RoutedEventArgs e)
         {
             try
             {
                 string selectedRoot = ReadBfaPathV124();
-                bool installed = !string.IsNullOrWhiteSpace(selectedRoot) && IsValidBfaRootV124(selectedRoot);
+                bool installed = !string.IsNullOrWhiteSpace(selectedRoot) && IsValidBfaRoot(selectedRoot);
 
-                _bfaInstalledV58 = installed;
-                RefreshBfaLaunchPanelV58();
+                _bfaInstalled = installed;
+                RefreshBfaLaunchPanel();
 
                 if (!installed)
                 {
                     // When there is no valid install, the button downloads instead. The call is
                     // not awaited.
-                    DescargarYCorrigirRealmlistV22Async();
+                    DescargarYCorrigirRealmlistAsync();
                     return;
                 }
 
                 selectedRoot = Path.GetFullPath(selectedRoot);
-                SaveBfaRootByReflectionV144(selectedRoot);
+                SaveBfaRootByReflection(selectedRoot);
                 CyberexBfaRuntime.SaveSelectedFolder(selectedRoot);
                 CyberexBfaRuntime.RefreshDetectedExe(selectedRoot);
 
-                if (!PrepareBfaAccountConfigV64())
+                if (!PrepareBfaAccountConfig())
                 {
                     return;
                 }
 
                 // The selection is resolved twice, because pushing it into the store can change
                 // what the store then reports as active.
-                string liveEmail = GetEffectiveBfaSelectedEmailV108();
+                string liveEmail = GetEffectiveBfaSelectedEmail();
 
                 if (!string.IsNullOrWhiteSpace(liveEmail))
                 {
-                    SelectBfaAccountCompatV103(liveEmail);
+                    SelectBfaAccountCompat(liveEmail);
                 }
 
-                string? preferredEmail = GetEffectiveBfaSelectedEmailV108();
+                string? preferredEmail = GetEffectiveBfaSelectedEmail();
 
                 if (!string.IsNullOrWhiteSpace(preferredEmail))
                 {
-                    _bfaSessionEmailV106 = preferredEmail.Trim();
-                    SelectBfaAccountCompatV103(_bfaSessionEmailV106);
+                    _bfaSessionEmail = preferredEmail.Trim();
+                    SelectBfaAccountCompat(_bfaSessionEmail);
                 }
 
                 // Executables are tried in this order, and the first one that exists is started.
@@ -882,17 +882,17 @@ namespace WoWLauncher
 
                 if (string.IsNullOrWhiteSpace(exe))
                 {
-                    _bfaInstalledV58 = false;
-                    RefreshBfaLaunchPanelV58();
+                    _bfaInstalled = false;
+                    RefreshBfaLaunchPanel();
                     return;
                 }
 
                 // Process IDs are captured before launch so the auto-login can tell the new client
                 // apart from any already running.
-                var existingWowPidsV2 = CyberexBfaAutoLoginV138.CaptureExistingWowPids();
-                var selectedAccount = CyberexBfaAccountStoreV113.GetSelectedAccount();
-                PrepararRealmlistV22(selectedRoot);
-                BorrarCacheAlJugarV22(selectedRoot);
+                var existingWowPids = CyberexBfaAutoLogin.CaptureExistingWowPids();
+                var selectedAccount = CyberexBfaAccountStore.GetSelectedAccount();
+                PrepararRealmlist(selectedRoot);
+                BorrarCacheAlJugar(selectedRoot);
 
                 Process.Start(new ProcessStartInfo { FileName = exe, WorkingDirectory = selectedRoot, UseShellExecute = true })?.Dispose();
 
@@ -900,7 +900,7 @@ namespace WoWLauncher
                 // password. It is started without being awaited.
                 if (selectedAccount != null && selectedAccount.AutoLogin && !string.IsNullOrWhiteSpace(selectedAccount.Email) && !string.IsNullOrEmpty(selectedAccount.Password))
                 {
-                    CyberexBfaAutoLoginV138.RunExplicitAfterLaunchAsync(existingWowPidsV2, selectedAccount.Password, selectedAccount.Email);
+                    CyberexBfaAutoLogin.RunExplicitAfterLaunchAsync(existingWowPids, selectedAccount.Password, selectedAccount.Email);
                 }
             }
             catch (Exception ex)
@@ -910,15 +910,15 @@ namespace WoWLauncher
         }
 
 
-        private void BfaLocateV58_Click(object sender, RoutedEventArgs e)
+        private void BfaLocate_Click(object sender, RoutedEventArgs e)
         {
-            SelectBfaFolderV144();
+            SelectBfaFolder();
 
             string selectedPath = ReadBfaPathV124();
 
-            if (!string.IsNullOrWhiteSpace(selectedPath) && EsClienteCataV22(selectedPath))
+            if (!string.IsNullOrWhiteSpace(selectedPath) && EsClienteCata(selectedPath))
             {
-                PrepararRealmlistV22(selectedPath);
+                PrepararRealmlist(selectedPath);
             }
         }
 
@@ -948,7 +948,7 @@ namespace WoWLauncher
 
                 // The fallback treats any visible text that is a rooted, existing folder
                 // containing a known executable as the game root, and saves it.
-                foreach (TextBlock block in FindVisualChildrenV56<TextBlock>(this))
+                foreach (TextBlock block in FindVisualChildren<TextBlock>(this))
                 {
                     string candidate = (block.Text ?? string.Empty).Trim().Trim('"');
 
@@ -977,7 +977,7 @@ namespace WoWLauncher
             return null;
         }
 
-        private void BfaGearV80_Click(object sender, RoutedEventArgs e)
+        private void BfaGear_Click(object sender, RoutedEventArgs e)
         {
             if (!(sender is Button gearButton))
             {
@@ -1015,7 +1015,7 @@ namespace WoWLauncher
                     Height = 34
                 };
 
-                item.Click += BfaGearOptionV80_Click;
+                item.Click += BfaGearOption_Click;
                 menu.Items.Add(item);
             }
 
@@ -1023,7 +1023,7 @@ namespace WoWLauncher
             menu.IsOpen = true;
         }
 
-        private async void BfaGearOptionV80_Click(object sender, RoutedEventArgs e)
+        private async void BfaGearOption_Click(object sender, RoutedEventArgs e)
         {
             string option = (sender as MenuItem)?.Tag as string ?? string.Empty;
 
@@ -1038,14 +1038,14 @@ namespace WoWLauncher
                         return;
                     case "repair":
                     case "updates":
-                        await DescargarYCorrigirRealmlistV22Async();
+                        await DescargarYCorrigirRealmlistAsync();
                         return;
                     case "modify":
-                        SelectBfaFolderV144();
+                        SelectBfaFolder();
                         return;
                 }
 
-                string? root = GetBfaRootV144();
+                string? root = GetBfaRoot();
 
                 if (root == null)
                 {
@@ -1053,7 +1053,7 @@ namespace WoWLauncher
                     return;
                 }
 
-                string? exe = BfaExeNamesV144.Select(name => Path.Combine(root, name)).FirstOrDefault(File.Exists);
+                string? exe = BfaExeNames.Select(name => Path.Combine(root, name)).FirstOrDefault(File.Exists);
 
                 switch (option)
                 {
@@ -1088,8 +1088,8 @@ namespace WoWLauncher
                         if (MessageBox.Show("¿Desinstalar Cataclismo 4.3.4?\n\nSe borrará la carpeta:\n" + root, "Cyberex Cataclismo", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                             return;
                         Directory.Delete(root, true);
-                        File.Delete(BfaPathMarkerV124);
-                        RefreshBfaLaunchPanelV58();
+                        File.Delete(BfaPathMarker);
+                        RefreshBfaLaunchPanel();
                         break;
                 }
             }
@@ -1106,11 +1106,11 @@ namespace WoWLauncher
         /// Hides the first "JUGAR" button other than the quick-play one. It hides the button's card
         /// instead if one is found within four parent levels.
         /// </summary>
-        private void HideLegacyPlayCardV56()
+        private void HideLegacyPlayCard()
         {
             try
             {
-                foreach (Button button in FindVisualChildrenV56<Button>(this))
+                foreach (Button button in FindVisualChildren<Button>(this))
                 {
                     string text = (button.Content)?.ToString()?.Trim();
 
@@ -1119,14 +1119,14 @@ namespace WoWLauncher
                         continue;
                     }
 
-                    // The legacy button is remembered before it is hidden, so QuickPlayV56_Click
+                    // The legacy button is remembered before it is hidden, so QuickPlay_Click
                     // can still raise its click.
-                    if (object.ReferenceEquals(button, quickPlayV56))
+                    if (object.ReferenceEquals(button, quickPlay))
                     {
                         continue;
                     }
 
-                    _legacyPlayButtonV56 = button;
+                    _legacyPlayButton = button;
 
                     DependencyObject current = VisualTreeHelper.GetParent(button);
                     Border card = null;
@@ -1167,25 +1167,25 @@ namespace WoWLauncher
             }
         }
 
-        private void QuickPlayV56_Click(object sender, RoutedEventArgs e)
+        private void QuickPlay_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                if (_legacyPlayButtonV56 != null)
+                if (_legacyPlayButton != null)
                 {
-                    string quickSelectedEmailV108 =
-                        GetEffectiveBfaSelectedEmailV108();
+                    string quickSelectedEmail =
+                        GetEffectiveBfaSelectedEmail();
 
-                    if (!string.IsNullOrWhiteSpace(quickSelectedEmailV108))
+                    if (!string.IsNullOrWhiteSpace(quickSelectedEmail))
                     {
-                        _bfaSessionEmailV106 = quickSelectedEmailV108.Trim();
+                        _bfaSessionEmail = quickSelectedEmail.Trim();
 
-                        SelectBfaAccountCompatV103(
-                            _bfaSessionEmailV106);
+                        SelectBfaAccountCompat(
+                            _bfaSessionEmail);
                     }
                     // Raising the click on the hidden legacy button reuses its launch handler.
                     // This works even while the button is collapsed.
-                    _legacyPlayButtonV56.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    _legacyPlayButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 }
                 else
                 {
@@ -1202,11 +1202,11 @@ namespace WoWLauncher
         /// Hides at most one large image that mostly covers the news slider, then brings the slider
         /// to the front.
         /// </summary>
-        private void SuppressDuplicateSliderV143()
+        private void SuppressDuplicateSlider()
         {
             try
             {
-                if (newsSliderV90 == null || !newsSliderV90.IsVisible)
+                if (newsSlider == null || !newsSlider.IsVisible)
                 {
                     return;
                 }
@@ -1215,20 +1215,20 @@ namespace WoWLauncher
 
                 try
                 {
-                    Point p = newsSliderV90.TransformToAncestor(this).Transform(new Point(0, 0));
+                    Point p = newsSlider.TransformToAncestor(this).Transform(new Point(0, 0));
 
                     newsRect = new Rect(
                         p.X,
                         p.Y,
-                        Math.Max(1, newsSliderV90.ActualWidth),
-                        Math.Max(1, newsSliderV90.ActualHeight));
+                        Math.Max(1, newsSlider.ActualWidth),
+                        Math.Max(1, newsSlider.ActualHeight));
                 }
                 catch
                 {
                     return;
                 }
 
-                var allImages = System.Linq.Enumerable.ToList(FindVisualChildrenV56<Image>(this));
+                var allImages = System.Linq.Enumerable.ToList(FindVisualChildren<Image>(this));
 
                 foreach (Image img in allImages)
                 {
@@ -1237,7 +1237,7 @@ namespace WoWLauncher
                         continue;
                     }
 
-                    if (IsDescendantOfV143(img, newsSliderV90))
+                    if (IsDescendantOf(img, newsSlider))
                     {
                         continue;
                     }
@@ -1296,8 +1296,8 @@ namespace WoWLauncher
                     // are never hidden.
                     for (int depth = 0; depth < 6 && node != null; depth++)
                     {
-                        if (object.ReferenceEquals(node, newsSliderV90) ||
-                            IsDescendantOfV143(newsSliderV90, node))
+                        if (object.ReferenceEquals(node, newsSlider) ||
+                            IsDescendantOf(newsSlider, node))
                         {
                             break;
                         }
@@ -1331,7 +1331,7 @@ namespace WoWLauncher
                             System.Windows.Media.VisualTreeHelper.GetParent(node);
                     }
 
-                    if (!object.ReferenceEquals(hide, newsSliderV90))
+                    if (!object.ReferenceEquals(hide, newsSlider))
                     {
                         hide.Visibility = System.Windows.Visibility.Collapsed;
                         break;
@@ -1339,9 +1339,9 @@ namespace WoWLauncher
                 }
 
                 // A Z-index of 5000 keeps the slider above its siblings in the same panel only.
-                System.Windows.Controls.Panel.SetZIndex(newsSliderV90, 5000);
+                System.Windows.Controls.Panel.SetZIndex(newsSlider, 5000);
 
-                newsSliderV90.ClipToBounds = true;
+                newsSlider.ClipToBounds = true;
             }
             catch
             {
@@ -1351,7 +1351,7 @@ namespace WoWLauncher
         /// <summary>
         /// True also when child and ancestor are the same object.
         /// </summary>
-        private static bool IsDescendantOfV143(
+        private static bool IsDescendantOf(
             DependencyObject child,
             DependencyObject ancestor)
         {
@@ -1381,7 +1381,7 @@ namespace WoWLauncher
         /// Lazy pre-order depth-first walk. The root itself is never yielded, and elements not yet
         /// in the visual tree have no children.
         /// </summary>
-        private static IEnumerable<T> FindVisualChildrenV56<T>(DependencyObject root) where T : DependencyObject
+        private static IEnumerable<T> FindVisualChildren<T>(DependencyObject root) where T : DependencyObject
         {
             if (root == null) yield break;
 
@@ -1396,7 +1396,7 @@ namespace WoWLauncher
                     yield return item;
                 }
 
-                foreach (T nested in FindVisualChildrenV56<T>(child))
+                foreach (T nested in FindVisualChildren<T>(child))
                 {
                     yield return nested;
                 }

@@ -19,19 +19,19 @@ namespace WoWLauncher
 {
     public partial class MainWindow : Window
     {
-        private static readonly HttpClient SliderHttpV90 = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
-        private static readonly string BfaPathMarkerV124 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LanbeRex", "cata-path.txt");
+        private static readonly HttpClient SliderHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
+        private static readonly string BfaPathMarker = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LanbeRex", "cata-path.txt");
         private static readonly string[] LauncherSections = { "inicio", "bugtracker", "tienda", "panel" };
         /// <summary>
         /// Order sets lookup precedence when more than one of these executables is present.
         /// </summary>
-        private static readonly string[] BfaExeNamesV144 = { "WoW Cyberex.exe", "Wow-64.exe", "Wow.exe", "World of Warcraft.exe" };
-        private static readonly string[] CyberexExeNamesV22 = { "Wow.exe", "wow.exe", "Wow-32.exe", "Wow-64.exe", "WoW Cyberex.exe", "World of Warcraft.exe" };
+        private static readonly string[] BfaExeNames = { "WoW Cyberex.exe", "Wow-64.exe", "Wow.exe", "World of Warcraft.exe" };
+        private static readonly string[] CyberexExeNames = { "Wow.exe", "wow.exe", "Wow-32.exe", "Wow-64.exe", "WoW Cyberex.exe", "World of Warcraft.exe" };
 
         /// <summary>
         /// Keys matched case-insensitively, so "Timestamp" and "TIMESTAMP" also count as volatile.
         /// </summary>
-        private static readonly HashSet<string> _volatileJsonKeysV140 = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
+        private static readonly HashSet<string> _volatileJsonKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
             "timestamp","time","server_time","serverTime","generated_at","generatedAt",
             "updated_at","updatedAt","request_id","requestId","nonce","now","fecha_consulta"
         };
@@ -51,16 +51,16 @@ namespace WoWLauncher
             return b;
         }
 
-        private const string SliderUrlV90 = "https://game-portal.example/api/launcher/slider.json";
-        private string _sliderSignatureV90 = "";
-        private int _sliderIndexV90;
-        private DispatcherTimer? _sliderTimerV90;
+        private const string SliderUrl = "https://game-portal.example/api/launcher/slider.json";
+        private string _sliderSignature = "";
+        private int _sliderIndex;
+        private DispatcherTimer? _sliderTimer;
 
         private string ReadBfaPathV124()
         {
             try
             {
-                return File.Exists(BfaPathMarkerV124) ? File.ReadAllText(BfaPathMarkerV124).Trim() : "";
+                return File.Exists(BfaPathMarker) ? File.ReadAllText(BfaPathMarker).Trim() : "";
             }
             catch
             {
@@ -70,36 +70,36 @@ namespace WoWLauncher
 
         private void SaveBfaPathV124(string root)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(BfaPathMarkerV124)!);
-            File.WriteAllText(BfaPathMarkerV124, root);
+            Directory.CreateDirectory(Path.GetDirectoryName(BfaPathMarker)!);
+            File.WriteAllText(BfaPathMarker, root);
         }
 
         /// <summary>
         /// The panels are prepared once the window has loaded, when the visual tree that the
         /// legacy lookups walk exists. The live content then refreshes at once and every 30 seconds.
         /// </summary>
-        private void StartLiveContentRefreshV140()
+        private void StartLiveContentRefresh()
         {
             Loaded += async (_, __) =>
             {
                 SetLauncherSection("inicio");
-                RefreshBfaLaunchPanelV58();
+                RefreshBfaLaunchPanel();
                 RefreshPanelAccountInfo();
-                HideLegacyPlayCardV56();
-                SuppressDuplicateSliderV143();
-                StartOnlinePlayersTickerV141();
+                HideLegacyPlayCard();
+                SuppressDuplicateSlider();
+                StartOnlinePlayersTicker();
 
                 var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
-                timer.Tick += async (_, __) => await RefreshLiveContentV140Async();
+                timer.Tick += async (_, __) => await RefreshLiveContentAsync();
                 timer.Start();
-                await RefreshLiveContentV140Async();
+                await RefreshLiveContentAsync();
             };
         }
 
-        private async Task RefreshLiveContentV140Async()
+        private async Task RefreshLiveContentAsync()
         {
             await RefreshLauncherAnnouncementAsync();
-            await RefreshSliderV90Async();
+            await RefreshSliderAsync();
             await RefreshSocialAsync();
         }
 
@@ -107,104 +107,104 @@ namespace WoWLauncher
         /// Slides are replaced only when the JSON changed apart from its volatile keys, so a
         /// refresh of the same content keeps the current slide.
         /// </summary>
-        private async Task RefreshSliderV90Async()
+        private async Task RefreshSliderAsync()
         {
             try
             {
-                string json = (await _liveHttpV140.GetStringAsync(SliderUrlV90)).TrimStart('\uFEFF');
-                string signature = WithoutVolatileKeysV140(JsonNode.Parse(json))?.ToJsonString() ?? "";
-                if (signature == _sliderSignatureV90) return;
+                string json = (await _liveHttp.GetStringAsync(SliderUrl)).TrimStart('\uFEFF');
+                string signature = WithoutVolatileKeys(JsonNode.Parse(json))?.ToJsonString() ?? "";
+                if (signature == _sliderSignature) return;
 
-                var response = JsonSerializer.Deserialize<SliderResponseV90>(json);
+                var response = JsonSerializer.Deserialize<SliderResponse>(json);
                 if (response == null || !response.Ok) return;
 
-                _sliderSignatureV90 = signature;
-                _sliderItemsV90.Clear();
-                _sliderItemsV90.AddRange((response.Slides ?? new List<SliderItemV90>()).Where(x => !string.IsNullOrWhiteSpace(x.ImageUrl)));
-                _sliderIndexV90 = 0;
-                await ShowSliderItemV90Async();
+                _sliderSignature = signature;
+                _sliderItems.Clear();
+                _sliderItems.AddRange((response.Slides ?? new List<SliderItem>()).Where(x => !string.IsNullOrWhiteSpace(x.ImageUrl)));
+                _sliderIndex = 0;
+                await ShowSliderItemAsync();
 
-                if (_launcherSectionIndex == 0 && _sliderItemsV90.Count > 1)
-                    StartSliderTimerV90();
+                if (_launcherSectionIndex == 0 && _sliderItems.Count > 1)
+                    StartSliderTimer();
                 else
-                    StopSliderTimerV90();
+                    StopSliderTimer();
             }
             catch
             {
             }
         }
 
-        private static JsonNode? WithoutVolatileKeysV140(JsonNode? node)
+        private static JsonNode? WithoutVolatileKeys(JsonNode? node)
         {
             if (node is JsonObject obj)
             {
                 foreach (string key in obj.Select(p => p.Key).ToList())
                 {
-                    if (_volatileJsonKeysV140.Contains(key)) obj.Remove(key);
-                    else WithoutVolatileKeysV140(obj[key]);
+                    if (_volatileJsonKeys.Contains(key)) obj.Remove(key);
+                    else WithoutVolatileKeys(obj[key]);
                 }
             }
             else if (node is JsonArray array)
             {
-                foreach (JsonNode? item in array) WithoutVolatileKeysV140(item);
+                foreach (JsonNode? item in array) WithoutVolatileKeys(item);
             }
             return node;
         }
 
-        private async Task ShowSliderItemV90Async()
+        private async Task ShowSliderItemAsync()
         {
-            if (_sliderItemsV90.Count == 0)
+            if (_sliderItems.Count == 0)
             {
-                newsSliderImageV90.Source = null;
+                newsSliderImage.Source = null;
                 return;
             }
 
             try
             {
-                byte[] bytes = await SliderHttpV90.GetByteArrayAsync(_sliderItemsV90[_sliderIndexV90].ImageUrl);
+                byte[] bytes = await SliderHttp.GetByteArrayAsync(_sliderItems[_sliderIndex].ImageUrl);
                 var image = new BitmapImage();
                 image.BeginInit();
                 image.CacheOption = BitmapCacheOption.OnLoad;
                 image.StreamSource = new MemoryStream(bytes);
                 image.EndInit();
-                newsSliderImageV90.Source = image;
+                newsSliderImage.Source = image;
             }
             catch
             {
             }
         }
 
-        private async void MoveSliderV90(int step)
+        private async void MoveSlider(int step)
         {
-            if (_sliderItemsV90.Count == 0) return;
-            _sliderIndexV90 = (_sliderIndexV90 + step + _sliderItemsV90.Count) % _sliderItemsV90.Count;
-            await ShowSliderItemV90Async();
+            if (_sliderItems.Count == 0) return;
+            _sliderIndex = (_sliderIndex + step + _sliderItems.Count) % _sliderItems.Count;
+            await ShowSliderItemAsync();
         }
 
-        private void NewsSliderPrevV90_Click(object sender, RoutedEventArgs e) => MoveSliderV90(-1);
+        private void NewsSliderPrev_Click(object sender, RoutedEventArgs e) => MoveSlider(-1);
 
-        private void NewsSliderNextV90_Click(object sender, RoutedEventArgs e) => MoveSliderV90(1);
+        private void NewsSliderNext_Click(object sender, RoutedEventArgs e) => MoveSlider(1);
 
         /// <summary>
         /// Called only on the home section with more than one slide, so the arrows show with it.
         /// </summary>
-        private void StartSliderTimerV90()
+        private void StartSliderTimer()
         {
-            if (_sliderTimerV90 == null)
+            if (_sliderTimer == null)
             {
-                _sliderTimerV90 = new DispatcherTimer { Interval = TimeSpan.FromSeconds(7) };
-                _sliderTimerV90.Tick += (_, __) => MoveSliderV90(1);
+                _sliderTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(7) };
+                _sliderTimer.Tick += (_, __) => MoveSlider(1);
             }
-            _sliderTimerV90.Start();
-            newsSliderPrevV90.Visibility = Visibility.Visible;
-            newsSliderNextV90.Visibility = Visibility.Visible;
+            _sliderTimer.Start();
+            newsSliderPrev.Visibility = Visibility.Visible;
+            newsSliderNext.Visibility = Visibility.Visible;
         }
 
-        private void StopSliderTimerV90()
+        private void StopSliderTimer()
         {
-            _sliderTimerV90?.Stop();
-            newsSliderPrevV90.Visibility = Visibility.Collapsed;
-            newsSliderNextV90.Visibility = Visibility.Collapsed;
+            _sliderTimer?.Stop();
+            newsSliderPrev.Visibility = Visibility.Collapsed;
+            newsSliderNext.Visibility = Visibility.Collapsed;
         }
 
         /// <summary>
@@ -212,27 +212,27 @@ namespace WoWLauncher
         /// checks run in priority order: external active marker, newly added account, changed store
         /// selection, changed account count.
         /// </summary>
-        private void BfaAccountWatchTimerV103_Tick(object sender, EventArgs e)
+        private void BfaAccountWatchTimer_Tick(object sender, EventArgs e)
         {
-            _bfaAccountWatchTicksV103++;
+            _bfaAccountWatchTicks++;
 
             try
             {
-                var active = ReadBfaActiveMarkerV106();
+                var active = ReadBfaActiveMarker();
 
                 // Compared case-insensitively, so a marker that differs only in letter case does
                 // not count as a switch.
                 if (!string.IsNullOrWhiteSpace(active) &&
-                    !string.Equals(active, _bfaSessionEmailV106, StringComparison.OrdinalIgnoreCase))
+                    !string.Equals(active, _bfaSessionEmail, StringComparison.OrdinalIgnoreCase))
                 {
-                    _bfaSessionEmailV106 = active.Trim();
-                    SelectBfaAccountCompatV103(_bfaSessionEmailV106);
+                    _bfaSessionEmail = active.Trim();
+                    SelectBfaAccountCompat(_bfaSessionEmail);
                     RefreshPanelAccountInfo();
-                    _bfaAccountWatchTimerV103?.Stop();
+                    _bfaAccountWatchTimer?.Stop();
                     return;
                 }
 
-                var current = CyberexBfaAccountStoreV113.GetAccounts();
+                var current = CyberexBfaAccountStore.GetAccounts();
 
                 var currentSet = new HashSet<string>(
                     current.Select(c => c.Email).Where(x => !string.IsNullOrWhiteSpace(x)),
@@ -240,7 +240,7 @@ namespace WoWLauncher
 
                 // With no snapshot taken before the dialog, every stored account with an email
                 // counts as new.
-                var before = _bfaAccountsBeforeDialogV103 ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var before = _bfaAccountsBeforeDialog ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 // Takes the last unseen email in store order, so when several accounts were added,
                 // the final one becomes the session account.
@@ -249,24 +249,24 @@ namespace WoWLauncher
 
                 if (newAccount != null && !string.IsNullOrWhiteSpace(newAccount.Email))
                 {
-                    _bfaSessionEmailV106 = newAccount.Email.Trim();
-                    SelectBfaAccountCompatV103(_bfaSessionEmailV106);
+                    _bfaSessionEmail = newAccount.Email.Trim();
+                    SelectBfaAccountCompat(_bfaSessionEmail);
                     RefreshPanelAccountInfo();
-                    _bfaAccountWatchTimerV103?.Stop();
+                    _bfaAccountWatchTimer?.Stop();
                     return;
                 }
 
-                var changedActive = GetStoreActiveEmailV143();
+                var changedActive = GetStoreActiveEmail();
 
                 // Fires even when the store's active email became blank; then nothing is
                 // persisted, but the panel is still refreshed.
-                if (!string.Equals(changedActive, _bfaSelectedBeforeDialogV103, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(changedActive, _bfaSelectedBeforeDialog, StringComparison.OrdinalIgnoreCase))
                 {
                     if (!string.IsNullOrWhiteSpace(changedActive))
-                        PersistEffectiveBfaAccountV143(changedActive);
+                        PersistEffectiveBfaAccount(changedActive);
 
                     RefreshPanelAccountInfo();
-                    _bfaAccountWatchTimerV103?.Stop();
+                    _bfaAccountWatchTimer?.Stop();
                     return;
                 }
 
@@ -275,7 +275,7 @@ namespace WoWLauncher
                 if (currentSet.Count != before.Count)
                 {
                     RefreshPanelAccountInfo();
-                    _bfaAccountWatchTimerV103?.Stop();
+                    _bfaAccountWatchTimer?.Stop();
                     return;
                 }
             }
@@ -285,14 +285,14 @@ namespace WoWLauncher
 
             // Gives up after 172 ticks, still refreshing the panel once so it reflects whatever
             // the dialog left behind.
-            if (_bfaAccountWatchTicksV103 >= 172)
+            if (_bfaAccountWatchTicks >= 172)
             {
                 RefreshPanelAccountInfo();
-                _bfaAccountWatchTimerV103?.Stop();
+                _bfaAccountWatchTimer?.Stop();
             }
         }
 
-        private sealed class CyberexAddonV20
+        private sealed class CyberexAddon
         {
             public string Name { get; set; } = "";
             public string Folder { get; set; } = "";
@@ -304,26 +304,26 @@ namespace WoWLauncher
         /// Lowercase property names match the JSON field names directly, so no name attributes are
         /// needed here.
         /// </summary>
-        private sealed class BfaManifestV124
+        private sealed class BfaManifest
         {
             public string version { get; set; }
-            public List<BfaManifestFileV124> files { get; set; } = new List<BfaManifestFileV124>();
+            public List<BfaManifestFile> files { get; set; } = new List<BfaManifestFile>();
         }
 
-        private sealed class BfaManifestFileV124
+        private sealed class BfaManifestFile
         {
             public string path { get; set; } = string.Empty;
             public long size { get; set; }
         }
 
-        private sealed class SignedUrlResponseV124
+        private sealed class SignedUrlResponse
         {
             public bool ok { get; set; }
             public string url { get; set; }
             public string error { get; set; }
         }
 
-        private sealed class SliderItemV90
+        private sealed class SliderItem
         {
             /// <summary>
             /// Explicit names keep the camel-case JSON fields bound to these Pascal-case properties
@@ -336,13 +336,13 @@ namespace WoWLauncher
             public string ImageUrl { get; set; } = "";
         }
 
-        private sealed class SliderResponseV90
+        private sealed class SliderResponse
         {
             [JsonPropertyName("ok")]
             public bool Ok { get; set; }
 
             [JsonPropertyName("slides")]
-            public List<SliderItemV90> Slides { get; set; }
+            public List<SliderItem> Slides { get; set; }
         }
     }
 }

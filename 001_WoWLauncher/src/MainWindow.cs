@@ -19,7 +19,7 @@ namespace WoWLauncher
         FRONT FIX V150:
         - saved session restore shows connected state instead of login form
         */
-        private void ShowSocialConnectedFromSavedSessionV150()
+        private void ShowSocialConnectedFromSavedSession()
         {
             socialLoggedOutPanel.Visibility = Visibility.Collapsed;
             socialLoggedInPanel.Visibility = Visibility.Visible;
@@ -42,7 +42,7 @@ namespace WoWLauncher
             SetSocialAvatar(CyberexSocialService.GetLocalAvatarId());
         }
 
-        private void ShowSocialConnectedStableV152()
+        private void ShowSocialConnected()
         {
             socialLoggedOutPanel.Visibility = Visibility.Collapsed;
             socialLoggedInPanel.Visibility = Visibility.Visible;
@@ -72,8 +72,8 @@ namespace WoWLauncher
             socialRequestsPanel.Children.Clear();
             // Clears the fingerprints together with the panels so the next signed-in state always
             // renders, even if its data matches what was shown before sign-out.
-            _socialFriendsFingerprintV141 = string.Empty;
-            _socialRequestsFingerprintV141 = string.Empty;
+            _socialFriendsFingerprint = string.Empty;
+            _socialRequestsFingerprint = string.Empty;
 
             socialFavoritesHeader.Text = "▾ ★ Favoritos - 0/10";
             socialFriendsHeader.Text = "▾ Amigos - 0/50";
@@ -105,11 +105,11 @@ namespace WoWLauncher
             {
                 var state = await CyberexSocialService.GetStateAsync();
                 topSocialDisplayName.Text = state.DisplayName;
-                ShowSocialConnectedStableV152();
-                RenderRequestsIfChangedV141(state);
-                RenderFriendsIfChangedV141(state);
-                _socialInboxFriendsV162 = state.Friends ?? new List<SocialFriend>();
-                StartSocialInboxWatcherV162();
+                ShowSocialConnected();
+                RenderRequestsIfChanged(state);
+                RenderFriendsIfChanged(state);
+                _socialInboxFriends = state.Friends ?? new List<SocialFriend>();
+                StartSocialInboxWatcher();
             }
             catch (SocialApiException ex) when (ex.Code == "invalid_session")
             {
@@ -118,7 +118,7 @@ namespace WoWLauncher
             }
             catch
             {
-                ShowSocialConnectedStableV152();
+                ShowSocialConnected();
             }
         }
 
@@ -137,7 +137,7 @@ namespace WoWLauncher
         private void SocialLogout_Click(object sender, RoutedEventArgs e)
         {
             CyberexSocialService.Logout();
-            _socialInboxFriendsV162 = new List<SocialFriend>();
+            _socialInboxFriends = new List<SocialFriend>();
             ShowSocialLoggedOut();
         }
 
@@ -463,8 +463,8 @@ namespace WoWLauncher
             }
 
             rowBorder.Child = grid;
-            rowBorder.ToolTip = BuildFriendToolTipV141(friend);
-            rowBorder.ContextMenu = BuildFriendContextMenuV141(friend);
+            rowBorder.ToolTip = BuildFriendToolTip(friend);
+            rowBorder.ContextMenu = BuildFriendContextMenu(friend);
 
             rowBorder.MouseLeftButtonUp += (_, args) =>
             {
@@ -473,13 +473,13 @@ namespace WoWLauncher
                 if (args.ChangedButton != MouseButton.Left)
                     return;
 
-                OpenSocialChatV141(friend);
+                OpenSocialChat(friend);
                 args.Handled = true;
             };
 
             return rowBorder;
         }
-        private void RenderRequestsIfChangedV141(SocialState state)
+        private void RenderRequestsIfChanged(SocialState state)
         {
             // Request order is not normalised here, unlike friends, so a reordered but otherwise
             // identical list still re-renders.
@@ -491,14 +491,14 @@ namespace WoWLauncher
 
             // Skipping the rebuild when nothing changed keeps the panels from being cleared on
             // each poll, which would reset hover state and close open menus and tooltips.
-            if (string.Equals(fingerprint, _socialRequestsFingerprintV141, StringComparison.Ordinal))
+            if (string.Equals(fingerprint, _socialRequestsFingerprint, StringComparison.Ordinal))
                 return;
 
-            _socialRequestsFingerprintV141 = fingerprint;
+            _socialRequestsFingerprint = fingerprint;
             RenderRequests(state);
         }
 
-        private void RenderFriendsIfChangedV141(SocialState state)
+        private void RenderFriendsIfChanged(SocialState state)
         {
             // Friends are sorted by key before fingerprinting, so the same set arriving in a
             // different order does not trigger a re-render. Any field shown in a row, tooltip or
@@ -524,14 +524,14 @@ namespace WoWLauncher
                     ))
             );
 
-            if (string.Equals(fingerprint, _socialFriendsFingerprintV141, StringComparison.Ordinal))
+            if (string.Equals(fingerprint, _socialFriendsFingerprint, StringComparison.Ordinal))
                 return;
 
-            _socialFriendsFingerprintV141 = fingerprint;
+            _socialFriendsFingerprint = fingerprint;
             RenderFriends(state);
         }
 
-        private object BuildFriendToolTipV141(SocialFriend friend)
+        private object BuildFriendToolTip(SocialFriend friend)
         {
             var panel = new StackPanel { Margin = new Thickness(8) };
 
@@ -581,7 +581,7 @@ namespace WoWLauncher
             };
         }
 
-        private ContextMenu BuildFriendContextMenuV141(SocialFriend friend)
+        private ContextMenu BuildFriendContextMenu(SocialFriend friend)
         {
             var menu = new ContextMenu
             {
@@ -591,7 +591,7 @@ namespace WoWLauncher
             };
 
             var startChat = new MenuItem { Header = "Iniciar chat" };
-            startChat.Click += (_, __) => OpenSocialChatV141(friend);
+            startChat.Click += (_, __) => OpenSocialChat(friend);
             menu.Items.Add(startChat);
 
             var profile = new MenuItem { Header = "Ver perfil" };
@@ -629,10 +629,10 @@ namespace WoWLauncher
                     {
                         // Removal is keyed by BattleTag, while requests are accepted and rejected
                         // by Id.
-                        await CyberexSocialBridgeV141.RemoveFriendAsync(friend.BattleTag);
+                        await CyberexSocialBridge.RemoveFriendAsync(friend.BattleTag);
                         // Clears the cached fingerprint so the refresh redraws the list even if
                         // the returned friend data matches the stored fingerprint.
-                        _socialFriendsFingerprintV141 = string.Empty;
+                        _socialFriendsFingerprint = string.Empty;
                         await RefreshSocialAsync();
                     }
                     catch (Exception ex)
@@ -645,14 +645,14 @@ namespace WoWLauncher
 
             return menu;
         }
-        private void StartSocialInboxWatcherV162()
+        private void StartSocialInboxWatcher()
         {
             // Guard against a second start, which would attach another Tick handler and double the
             // polling.
-            if (_socialInboxTimerV162 != null)
+            if (_socialInboxTimer != null)
                 return;
 
-            _socialInboxTimerV162 = new DispatcherTimer
+            _socialInboxTimer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(4)
             };
@@ -660,12 +660,12 @@ namespace WoWLauncher
             // DispatcherTimer does not wait for an async handler to finish. If a check takes
             // longer than 4 seconds, the next tick can start a second check while the first is
             // still running.
-            _socialInboxTimerV162.Tick += async (_, __) =>
+            _socialInboxTimer.Tick += async (_, __) =>
             {
-                await CheckIncomingSocialMessagesV162Async();
+                await CheckIncomingSocialMessagesAsync();
             };
 
-            _socialInboxTimerV162.Start();
+            _socialInboxTimer.Start();
         }
     }
 }

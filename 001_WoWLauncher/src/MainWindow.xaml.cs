@@ -20,7 +20,7 @@ namespace WoWLauncher;
 
 public partial class MainWindow
 {
-    private static bool IsBfaRuntimeMetadataV154(string rel)
+    private static bool IsBfaRuntimeMetadata(string rel)
     {
         if (string.IsNullOrWhiteSpace(rel)) return true;
         string r = rel.Replace('\\', '/').TrimStart('/');
@@ -29,69 +29,69 @@ public partial class MainWindow
                || r.EndsWith("cyberex-client-v169.json", StringComparison.OrdinalIgnoreCase);
     }
 
-    private async Task WaitIfBfaPausedV154Async(CancellationToken token)
+    private async Task WaitIfBfaPausedAsync(CancellationToken token)
     {
-        while (_bfaDownloadPausedV154) { token.ThrowIfCancellationRequested(); await Task.Delay(180, token); }
+        while (_bfaDownloadPaused) { token.ThrowIfCancellationRequested(); await Task.Delay(180, token); }
     }
 
-    private void ShowBfaDownloadControlsV154(bool show)
+    private void ShowBfaDownloadControls(bool show)
     {
         try
         {
-            bfaDownloadControlsPanelV155.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
-            if (show) bfaDownloadStatusV155.Text = "Inicializando descarga...";
+            bfaDownloadControlsPanel.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+            if (show) bfaDownloadStatus.Text = "Inicializando descarga...";
             else
             {
-                _bfaDownloadPausedV154 = false;
-                bfaPauseDownloadV154.Content = "Ⅱ";
-                bfaPauseDownloadV154.ToolTip = "Pausar descarga";
-                bfaPauseDownloadV154.IsHitTestVisible = true;
-                bfaStopDownloadV154.IsHitTestVisible = true;
-                bfaDownloadStatusV155.Text = string.Empty;
+                _bfaDownloadPaused = false;
+                bfaPauseDownload.Content = "Ⅱ";
+                bfaPauseDownload.ToolTip = "Pausar descarga";
+                bfaPauseDownload.IsHitTestVisible = true;
+                bfaStopDownload.IsHitTestVisible = true;
+                bfaDownloadStatus.Text = string.Empty;
             }
         }
         catch { }
     }
 
-    private void BfaPauseDownloadV154_Click(object sender, RoutedEventArgs e)
+    private void BfaPauseDownload_Click(object sender, RoutedEventArgs e)
     {
-        if (!_bfaDownloadBusyV127 || _bfaDownloadCtsV154 == null) return;
-        _bfaDownloadPausedV154 = !_bfaDownloadPausedV154;
-        if (_bfaDownloadPausedV154)
+        if (!_bfaDownloadBusy || _bfaDownloadCts == null) return;
+        _bfaDownloadPaused = !_bfaDownloadPaused;
+        if (_bfaDownloadPaused)
         {
-            bfaPauseDownloadV154.Content = "▶";
-            bfaPauseDownloadV154.ToolTip = "Reanudar descarga";
-            bfaLaunchActionV58.Content = "PAUSADO";
-            bfaDownloadStatusV155.Text = "Descarga pausada";
+            bfaPauseDownload.Content = "▶";
+            bfaPauseDownload.ToolTip = "Reanudar descarga";
+            bfaLaunchAction.Content = "PAUSADO";
+            bfaDownloadStatus.Text = "Descarga pausada";
         }
         else
         {
-            bfaPauseDownloadV154.Content = "Ⅱ";
-            bfaPauseDownloadV154.ToolTip = "Pausar descarga";
-            bfaLaunchActionV58.Content = "DESCARGANDO...";
-            bfaDownloadStatusV155.Text = "Reanudando descarga...";
+            bfaPauseDownload.Content = "Ⅱ";
+            bfaPauseDownload.ToolTip = "Pausar descarga";
+            bfaLaunchAction.Content = "DESCARGANDO...";
+            bfaDownloadStatus.Text = "Reanudando descarga...";
         }
     }
 
-    private void BfaStopDownloadV154_Click(object sender, RoutedEventArgs e)
+    private void BfaStopDownload_Click(object sender, RoutedEventArgs e)
     {
-        if (!_bfaDownloadBusyV127 || _bfaDownloadCtsV154 == null) return;
-        bfaStopDownloadV154.IsHitTestVisible = false;
-        bfaPauseDownloadV154.IsHitTestVisible = false;
-        bfaLaunchActionV58.Content = "DETENIENDO...";
-        bfaDownloadStatusV155.Text = "Deteniendo descarga...";
-        _bfaDownloadCtsV154.Cancel();
+        if (!_bfaDownloadBusy || _bfaDownloadCts == null) return;
+        bfaStopDownload.IsHitTestVisible = false;
+        bfaPauseDownload.IsHitTestVisible = false;
+        bfaLaunchAction.Content = "DETENIENDO...";
+        bfaDownloadStatus.Text = "Deteniendo descarga...";
+        _bfaDownloadCts.Cancel();
     }
 
-    private async Task StartBfaIdriveDownloadV124Async()
+    private async Task StartBfaIdriveDownloadAsync()
     {
-        if (_bfaDownloadBusyV127) return;
-        _bfaDownloadBusyV127 = true;
-        _bfaDownloadCtsV154?.Dispose();
-        _bfaDownloadCtsV154 = new CancellationTokenSource();
-        _bfaDownloadPausedV154 = false;
-        CancellationToken token = _bfaDownloadCtsV154.Token;
-        ShowBfaDownloadControlsV154(true);
+        if (_bfaDownloadBusy) return;
+        _bfaDownloadBusy = true;
+        _bfaDownloadCts?.Dispose();
+        _bfaDownloadCts = new CancellationTokenSource();
+        _bfaDownloadPaused = false;
+        CancellationToken token = _bfaDownloadCts.Token;
+        ShowBfaDownloadControls(true);
         try
         {
             string root = ReadBfaPathV124();
@@ -110,35 +110,35 @@ public partial class MainWindow
             root = Path.GetFullPath(root);
             Directory.CreateDirectory(root);
             SaveBfaPathV124(root);
-            _bfaInstalledV58 = IsValidBfaRootV124(root);
-            RefreshBfaLaunchPanelV58();
+            _bfaInstalled = IsValidBfaRoot(root);
+            RefreshBfaLaunchPanel();
 
-            bfaLaunchActionV58.IsHitTestVisible = false;
-            bfaLaunchActionV58.Opacity = 1;
-            bfaLaunchActionV58.Content = "PREPARANDO...";
+            bfaLaunchAction.IsHitTestVisible = false;
+            bfaLaunchAction.Opacity = 1;
+            bfaLaunchAction.Content = "PREPARANDO...";
 
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
             string manifestUrl = "https://downloads.example/launcher/storage/cata-manifest.json?_=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             string manifestJson = await http.GetStringAsync(manifestUrl);
             manifestJson = manifestJson.TrimStart('\uFEFF');
 
-            var manifest = JsonSerializer.Deserialize<BfaManifestV124>(manifestJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            var manifest = JsonSerializer.Deserialize<BfaManifest>(manifestJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             if (manifest == null || manifest.files == null || manifest.files.Count == 0)
                 throw new InvalidOperationException("El manifest de Cataclismo está vacío o no es válido.");
 
             long totalBytes = manifest.files
-                .Where(f => !IsBfaRuntimeMetadataV154(f.path ?? string.Empty))
+                .Where(f => !IsBfaRuntimeMetadata(f.path ?? string.Empty))
                 .Sum(f => Math.Max(0, f.size));
             long completedBytes = 0;
 
             foreach (var file in manifest.files)
             {
                 token.ThrowIfCancellationRequested();
-                await WaitIfBfaPausedV154Async(token);
+                await WaitIfBfaPausedAsync(token);
                 string rel = (file.path ?? string.Empty).Replace('\\', '/').TrimStart('/');
 
                 // El manifest puede traer metadatos runtime (.cyberex); no son assets del juego.
-                if (IsBfaRuntimeMetadataV154(rel)) continue;
+                if (IsBfaRuntimeMetadata(rel)) continue;
 
                 if (string.IsNullOrWhiteSpace(rel) ||
                     rel.Contains("../", StringComparison.Ordinal) ||
@@ -157,7 +157,7 @@ public partial class MainWindow
                 if (File.Exists(localPath) && new FileInfo(localPath).Length == file.size)
                 {
                     completedBytes += Math.Max(0, file.size);
-                    UpdateBfaDownloadProgressV124(completedBytes, totalBytes);
+                    UpdateBfaDownloadProgress(completedBytes, totalBytes);
                     continue;
                 }
 
@@ -173,10 +173,10 @@ public partial class MainWindow
                     string signedRequest = "https://downloads.example/api/launcher/storage/download-url.php?game=cata&path=" + Uri.EscapeDataString(remotePath);
 
                     token.ThrowIfCancellationRequested();
-                    await WaitIfBfaPausedV154Async(token);
+                    await WaitIfBfaPausedAsync(token);
                     string signedJson = await http.GetStringAsync(signedRequest, token);
                     signedJson = signedJson.TrimStart('\uFEFF');
-                    var signed = JsonSerializer.Deserialize<SignedUrlResponseV124>(signedJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    var signed = JsonSerializer.Deserialize<SignedUrlResponse>(signedJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                     if (signed == null || !signed.ok || string.IsNullOrWhiteSpace(signed.url))
                     {
                         lastError = "No se pudo generar URL firmada para: " + remotePath + (string.IsNullOrWhiteSpace(signed?.error) ? "" : "\n" + signed!.error);
@@ -203,10 +203,10 @@ public partial class MainWindow
                     while ((read = await input.ReadAsync(buffer.AsMemory(0, buffer.Length), token)) > 0)
                     {
                         token.ThrowIfCancellationRequested();
-                        await WaitIfBfaPausedV154Async(token);
+                        await WaitIfBfaPausedAsync(token);
                         await output.WriteAsync(buffer.AsMemory(0, read), token);
                         fileWritten += read;
-                        UpdateBfaDownloadProgressV124(completedBytes + fileWritten, totalBytes);
+                        UpdateBfaDownloadProgress(completedBytes + fileWritten, totalBytes);
                     }
                     await output.FlushAsync(token);
 
@@ -219,7 +219,7 @@ public partial class MainWindow
                 {
                     try { if (File.Exists(partPath)) File.Delete(partPath); } catch { }
 
-                    if (!IsBfaExecutableCandidateV132(rel))
+                    if (!IsBfaExecutableCandidate(rel))
                     {
                         throw new IOException(
                             "No se encontró este archivo en el bucket IDrive.\n\n" +
@@ -246,7 +246,7 @@ public partial class MainWindow
                 File.Move(partPath, localPath);
                 completedBytes += Math.Max(1, actual);
                 long progressTotal = Math.Max(totalBytes, completedBytes + 1);
-                UpdateBfaDownloadProgressV124(completedBytes, progressTotal);
+                UpdateBfaDownloadProgress(completedBytes, progressTotal);
             }
 
             string? finalRoot = FindDownloadedBfaRootV131(root);
@@ -259,26 +259,26 @@ public partial class MainWindow
                 root = finalRoot;
             }
 
-            bfaLaunchActionV58.Content = "DESCARGANDO 100%";
-            _bfaInstalledV58 = true;
-            bfaLaunchActionV58.Opacity = 1;
-            bfaLaunchActionV58.Content = "JUGAR";
-            bfaLaunchActionV58.IsHitTestVisible = true;
-            RefreshBfaLaunchPanelV58();
+            bfaLaunchAction.Content = "DESCARGANDO 100%";
+            _bfaInstalled = true;
+            bfaLaunchAction.Opacity = 1;
+            bfaLaunchAction.Content = "JUGAR";
+            bfaLaunchAction.IsHitTestVisible = true;
+            RefreshBfaLaunchPanel();
             MessageBox.Show("Cataclismo 4.3.4 se descargó correctamente.\n\nYa puedes pulsar JUGAR.", "Cyberex Cataclismo", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (OperationCanceledException)
         {
             try
             {
-                _bfaDownloadPausedV154 = false;
-                bfaLaunchActionV58.IsHitTestVisible = true;
-                bfaLaunchActionV58.Opacity = 1;
+                _bfaDownloadPaused = false;
+                bfaLaunchAction.IsHitTestVisible = true;
+                bfaLaunchAction.Opacity = 1;
                 string rootAfterStop = ReadBfaPathV124();
-                _bfaInstalledV58 = !string.IsNullOrWhiteSpace(rootAfterStop) && IsValidBfaRootV124(rootAfterStop);
-                bfaLaunchActionV58.Content = _bfaInstalledV58 ? "JUGAR" : "DESCARGAR";
-                bfaPauseDownloadV154.IsHitTestVisible = true;
-                bfaStopDownloadV154.IsHitTestVisible = true;
+                _bfaInstalled = !string.IsNullOrWhiteSpace(rootAfterStop) && IsValidBfaRoot(rootAfterStop);
+                bfaLaunchAction.Content = _bfaInstalled ? "JUGAR" : "DESCARGAR";
+                bfaPauseDownload.IsHitTestVisible = true;
+                bfaStopDownload.IsHitTestVisible = true;
             }
             catch { }
             MessageBox.Show("La descarga de Cataclismo 4.3.4 fue detenida.\n\nLos archivos ya descargados se conservarán. Al volver a descargar, el launcher omitirá los archivos que ya estén completos.", "Cyberex Cataclismo", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -287,59 +287,59 @@ public partial class MainWindow
         {
             try
             {
-                bfaLaunchActionV58.IsHitTestVisible = true;
-                bfaLaunchActionV58.Opacity = 1;
+                bfaLaunchAction.IsHitTestVisible = true;
+                bfaLaunchAction.Opacity = 1;
                 string rootOnError = ReadBfaPathV124();
-                _bfaInstalledV58 = !string.IsNullOrWhiteSpace(rootOnError) && IsValidBfaRootV124(rootOnError);
-                bfaLaunchActionV58.Content = _bfaInstalledV58 ? "JUGAR" : "DESCARGAR";
+                _bfaInstalled = !string.IsNullOrWhiteSpace(rootOnError) && IsValidBfaRoot(rootOnError);
+                bfaLaunchAction.Content = _bfaInstalled ? "JUGAR" : "DESCARGAR";
             }
             catch { }
             MessageBox.Show("No se pudo completar la descarga de Cataclismo.\n\n" + ex.Message, "Cyberex Cataclismo", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
-            _bfaDownloadBusyV127 = false;
-            _bfaDownloadPausedV154 = false;
+            _bfaDownloadBusy = false;
+            _bfaDownloadPaused = false;
             try
             {
-                bfaLaunchActionV58.IsHitTestVisible = true;
-                bfaLaunchActionV58.Opacity = 1;
-                bfaPauseDownloadV154.IsHitTestVisible = true;
-                bfaStopDownloadV154.IsHitTestVisible = true;
-                ShowBfaDownloadControlsV154(false);
+                bfaLaunchAction.IsHitTestVisible = true;
+                bfaLaunchAction.Opacity = 1;
+                bfaPauseDownload.IsHitTestVisible = true;
+                bfaStopDownload.IsHitTestVisible = true;
+                ShowBfaDownloadControls(false);
             }
             catch { }
-            try { _bfaDownloadCtsV154?.Dispose(); _bfaDownloadCtsV154 = null; } catch { }
+            try { _bfaDownloadCts?.Dispose(); _bfaDownloadCts = null; } catch { }
         }
     }
 
-    private void UpdateBfaDownloadProgressV124(long current, long total)
+    private void UpdateBfaDownloadProgress(long current, long total)
     {
-        bfaLaunchActionV58.Opacity = 1;
+        bfaLaunchAction.Opacity = 1;
         if (total <= 0)
         {
-            bfaLaunchActionV58.Content = "DESCARGANDO...";
+            bfaLaunchAction.Content = "DESCARGANDO...";
             return;
         }
 
         int pct = (int)Math.Clamp((current * 100L) / total, 0, 100);
-        if (!_bfaDownloadPausedV154) bfaLaunchActionV58.Content = $"DESCARGANDO {pct}%";
-        try { bfaDownloadStatusV155.Text = $"Descargando... {pct}%"; } catch { }
+        if (!_bfaDownloadPaused) bfaLaunchAction.Content = $"DESCARGANDO {pct}%";
+        try { bfaDownloadStatus.Text = $"Descargando... {pct}%"; } catch { }
     }
 
-    private static bool HasBfaExecutableV144(string root)
+    private static bool HasBfaExecutable(string root)
     {
         try
         {
             if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root)) return false;
-            foreach (string exe in BfaExeNamesV144)
+            foreach (string exe in BfaExeNames)
                 if (File.Exists(Path.Combine(root, exe))) return true;
         }
         catch { }
         return false;
     }
 
-    private string? ReadBfaRootByReflectionV144()
+    private string? ReadBfaRootByReflection()
     {
         try
         {
@@ -398,7 +398,7 @@ public partial class MainWindow
         return null;
     }
 
-    private void SaveBfaRootByReflectionV144(string root)
+    private void SaveBfaRootByReflection(string root)
     {
         if (string.IsNullOrWhiteSpace(root)) return;
         root = Path.GetFullPath(root);
@@ -457,11 +457,11 @@ public partial class MainWindow
         catch { }
     }
 
-    private bool SelectBfaFolderV144()
+    private bool SelectBfaFolder()
     {
         try
         {
-            string? current = ReadBfaRootByReflectionV144();
+            string? current = ReadBfaRootByReflection();
             var dialog = new Microsoft.Win32.OpenFolderDialog
             {
                 Title = "Selecciona la carpeta de Cataclismo 4.3.4",
@@ -479,21 +479,21 @@ public partial class MainWindow
             string root = Path.GetFullPath(dialog.FolderName);
             if (!Directory.Exists(root)) Directory.CreateDirectory(root);
 
-            SaveBfaRootByReflectionV144(root);
+            SaveBfaRootByReflection(root);
             SaveBfaPathV124(root);
             CyberexBfaRuntime.SaveSelectedFolder(root);
             CyberexBfaRuntime.RefreshDetectedExe(root);
-            AplicarRealmlistCyberexV10(root);
+            AplicarRealmlistCyberex(root);
 
-            bool installed = HasBfaExecutableV144(root);
+            bool installed = HasBfaExecutable(root);
             try
             {
-                _bfaInstalledV58 = installed;
-                RefreshBfaLaunchPanelV58();
-                if (bfaLaunchActionV58 != null)
-                    bfaLaunchActionV58.Content = installed ? "JUGAR" : "DESCARGAR";
-                if (bfaLocateV58 != null)
-                    bfaLocateV58.Content = "Cambiar instalación";
+                _bfaInstalled = installed;
+                RefreshBfaLaunchPanel();
+                if (bfaLaunchAction != null)
+                    bfaLaunchAction.Content = installed ? "JUGAR" : "DESCARGAR";
+                if (bfaLocate != null)
+                    bfaLocate.Content = "Cambiar instalación";
             }
             catch { }
             return true;
@@ -505,13 +505,13 @@ public partial class MainWindow
         }
     }
 
-    private string? GetBfaRootV144()
+    private string? GetBfaRoot()
     {
-        string? root = ReadBfaRootByReflectionV144();
+        string? root = ReadBfaRootByReflection();
         return (!string.IsNullOrWhiteSpace(root) && Directory.Exists(root)) ? root : null;
     }
 
-    private static bool ShouldIgnoreBfaRemoteEntryV144(string relativePath)
+    private static bool ShouldIgnoreBfaRemoteEntry(string relativePath)
     {
         if (string.IsNullOrWhiteSpace(relativePath)) return true;
         string rel = relativePath.Replace('\\', '/').TrimStart('/');
@@ -527,19 +527,19 @@ public partial class MainWindow
         return false;
     }
 
-    private static bool EsClienteCataV22(string? root)
+    private static bool EsClienteCata(string? root)
     {
         return !string.IsNullOrWhiteSpace(root) &&
                Directory.Exists(root) &&
-               CyberexExeNamesV22.Any(x => File.Exists(Path.Combine(root, x)));
+               CyberexExeNames.Any(x => File.Exists(Path.Combine(root, x)));
     }
 
-    private static bool IsValidBfaRootV124(string root) => EsClienteCataV22(root);
+    private static bool IsValidBfaRoot(string root) => EsClienteCata(root);
 
     /// <summary>
     /// Compares the manifest entry's file name with the class's exe names as they are written.
     /// </summary>
-    private static bool IsBfaExecutableCandidateV132(string rel) => CyberexExeNamesV22.Contains(Path.GetFileName(rel));
+    private static bool IsBfaExecutableCandidate(string rel) => CyberexExeNames.Contains(Path.GetFileName(rel));
 
     /// <summary>
     /// The bucket may nest the client in one top folder, so the first subfolder holding an exe
@@ -547,22 +547,22 @@ public partial class MainWindow
     /// </summary>
     private static string? FindDownloadedBfaRootV131(string root)
     {
-        if (EsClienteCataV22(root)) return root;
-        return Directory.Exists(root) ? Directory.GetDirectories(root).FirstOrDefault(EsClienteCataV22) : null;
+        if (EsClienteCata(root)) return root;
+        return Directory.Exists(root) ? Directory.GetDirectories(root).FirstOrDefault(EsClienteCata) : null;
     }
 
     /// <summary>
     /// A folder without a client is left untouched, so choosing an empty install folder works.
     /// </summary>
-    private static void AplicarRealmlistCyberexV10(string folder)
+    private static void AplicarRealmlistCyberex(string folder)
     {
-        if (EsClienteCataV22(folder)) PrepararRealmlistV22(folder);
+        if (EsClienteCata(folder)) PrepararRealmlist(folder);
     }
 
     /// <summary>
     /// The client recreates Cache on start; a folder that can't be deleted doesn't stop the launch.
     /// </summary>
-    private static void BorrarCacheAlJugarV22(string root)
+    private static void BorrarCacheAlJugar(string root)
     {
         try
         {
@@ -572,16 +572,16 @@ public partial class MainWindow
         catch { }
     }
 
-    private async Task DescargarYCorrigirRealmlistV22Async()
+    private async Task DescargarYCorrigirRealmlistAsync()
     {
-        await StartBfaIdriveDownloadV124Async();
+        await StartBfaIdriveDownloadAsync();
 
         string? root = ReadBfaPathV124();
-        if (!string.IsNullOrWhiteSpace(root) && EsClienteCataV22(root))
+        if (!string.IsNullOrWhiteSpace(root) && EsClienteCata(root))
         {
             try
             {
-                PrepararRealmlistV22(root);
+                PrepararRealmlist(root);
             }
             catch (Exception ex)
             {
@@ -594,9 +594,9 @@ public partial class MainWindow
         }
     }
 
-    private static void PrepararRealmlistV22(string root)
+    private static void PrepararRealmlist(string root)
     {
-        if (!EsClienteCataV22(root))
+        if (!EsClienteCata(root))
             throw new IOException("La carpeta seleccionada no contiene un ejecutable de WoW.");
 
         root = Path.GetFullPath(root);

@@ -10,13 +10,13 @@ namespace WoWLauncher
     /// Borderless, fixed-size progress dialog with no taskbar entry. It has no title bar or close
     /// button, so the caller is responsible for closing it.
     /// </summary>
-    internal sealed class UpdateProgressWindowV153 : Window
+    internal sealed class UpdateProgressWindow : Window
     {
         private readonly ProgressBar _bar;
         private readonly TextBlock _status;
         private readonly TextBlock _pct;
 
-        public UpdateProgressWindowV153(Window owner, string version)
+        public UpdateProgressWindow(Window owner, string version)
         {
             // CenterOwner positions relative to this owner, so the owner window must already be
             // shown.

@@ -58,7 +58,7 @@ namespace WoWLauncher
             if (_updating || Interlocked.Exchange(ref _checking, 1) != 0)
                 return;
 
-            UpdateProgressWindowV153? progress = null;
+            UpdateProgressWindow? progress = null;
 
             string logDir = GetLogDirectory();
             string updateLog = Path.Combine(logDir, "launcher-update-v153.log");
@@ -120,7 +120,7 @@ namespace WoWLauncher
                 _timer?.Stop();
 
                 progress =
-                    new UpdateProgressWindowV153(owner, manifest.version);
+                    new UpdateProgressWindow(owner, manifest.version);
 
                 progress.Show();
 
