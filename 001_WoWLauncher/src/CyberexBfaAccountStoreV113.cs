@@ -11,7 +11,7 @@ using System.Text.Json;
 namespace WoWLauncher
 {
     /// <summary>
-    /// V113: Almacenamiento persistente para cuentas BfA.
+    /// Almacenamiento persistente para cuentas BfA.
     /// Archivo: %LOCALAPPDATA%\CyberexLauncher\cata_accounts_v1.json
     /// Las contraseñas se cifran con DPAPI para el usuario actual.
     /// </summary>

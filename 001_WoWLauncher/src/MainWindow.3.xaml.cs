@@ -531,7 +531,7 @@ namespace WoWLauncher
                 panelSavedAccountsText.Text = string.Empty;
             }
         }
-        #region CYBEREX_V117_TOPBAR_DOUBLECLICK
+        #region Top bar drag and double click
         private void LauncherWindow_PreviewMouseLeftButtonDown(
             object sender,
             System.Windows.Input.MouseButtonEventArgs e)
@@ -653,7 +653,7 @@ namespace WoWLauncher
         }
         #endregion
 
-        #region CYBEREX_BFA_FIX_V60_BUTTONS
+        #region Bottom launch bar
         /// <summary>
         /// Finds older buttons by their visible label. The first match for each role is kept, and
         /// the panel's own launch and locate buttons are skipped.
@@ -1101,7 +1101,7 @@ namespace WoWLauncher
         #endregion
 
 
-        #region CYBEREX_V110_CHRISTMAS_ASSETS
+        #region Legacy play card, quick play and news slider
         /// <summary>
         /// Hides the first "JUGAR" button other than the quick-play one. It hides the button's card
         /// instead if one is found within four parent levels.
@@ -1405,7 +1405,7 @@ namespace WoWLauncher
 
         #endregion
 
-        #region CYBEREX_BFA_FIX_V64_MODERN_CARD
+        #region Small buttons
         private static Button SmallSocialButton(string text)
         {
             var button = new Button

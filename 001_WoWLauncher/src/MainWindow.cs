@@ -15,10 +15,7 @@ namespace WoWLauncher
 {
     public partial class MainWindow
     {
-        /*
-        FRONT FIX V150:
-        - saved session restore shows connected state instead of login form
-        */
+        // A saved session is restored to the connected view instead of the login form.
         private void ShowSocialConnectedFromSavedSession()
         {
             socialLoggedOutPanel.Visibility = Visibility.Collapsed;
@@ -238,7 +235,6 @@ namespace WoWLauncher
         }
 
         /*
-        SOCIAL_LIST_FIX_V128:
         estilo similar a Battle.net legacy:
         favoritos arriba, amigos abajo, conectados primero.
         */

@@ -36,7 +36,7 @@ namespace WoWLauncher
             public string? sha256 { get; set; }
         }
 
-        // V153 NO aplica el update desde el proceso viejo del launcher.
+        // No aplica el update desde el proceso viejo del launcher.
         public static bool TryRunUpdaterMode(string[] args)
         {
             return false;
@@ -355,7 +355,7 @@ namespace WoWLauncher
         }
 
         // =====================================================
-        // V153 APPLY
+        // APPLY
         // =====================================================
 
         private static string BuildPowerShellUpdater()
