@@ -114,7 +114,7 @@ namespace WoWLauncher
             _input.Background = new SolidColorBrush(Color.FromRgb(41, 47, 59));
             _input.Foreground = Brushes.White;
             _input.BorderBrush = new SolidColorBrush(Color.FromRgb(90, 104, 126));
-            _input.PreviewKeyDown += Input_KeyDown;
+            _input.PreviewKeyDown += Input_PreviewKeyDown;
             Grid.SetColumn(_input, 1);
             composerGrid.Children.Add(_input);
             Button send = MakeButton("ENVIAR", 88);
@@ -156,7 +156,7 @@ namespace WoWLauncher
             return b;
         }
 
-        private async void Input_KeyDown(object sender, KeyEventArgs e)
+        private async void Input_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Enter alone sends and Shift+Enter falls through, letting AcceptsReturn insert a
             // newline.
