@@ -555,8 +555,7 @@ public partial class MainWindow : Window
                     var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
                     if (hwnd != IntPtr.Zero)
                     {
-                        // 9 is the Win32 SW_RESTORE show command.
-                        ShowWindow(hwnd, 9);
+                        ShowWindow(hwnd, CyberexBfaRuntime.SW_RESTORE);
                         SetForegroundWindow(hwnd);
                     }
                     ShowInTaskbar = true;
@@ -590,7 +589,7 @@ public partial class MainWindow : Window
                     var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
                     if (hwnd != IntPtr.Zero)
                     {
-                        ShowWindow(hwnd, 9);
+                        ShowWindow(hwnd, CyberexBfaRuntime.SW_RESTORE);
                         SetForegroundWindow(hwnd);
                     }
                     Activate();
