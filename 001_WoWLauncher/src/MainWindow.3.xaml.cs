@@ -6,7 +6,6 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
-using ActColor = System.ConsoleColor;
 using System.Diagnostics;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -481,11 +480,9 @@ namespace WoWLauncher
                         ? selectedEmail ?? accounts[0].Email
                         : "Ninguna cuenta seleccionada";
 
-                int count = accounts.Count;
-
                 panelSavedAccountsText.Text =
                     hasAccounts
-                        ? $"{count} cuenta(s) guardada(s)"
+                        ? $"{accounts.Count} cuenta(s) guardada(s)"
                         : string.Empty;
 
                 panelAccountSummary.Visibility =
@@ -1408,7 +1405,7 @@ namespace WoWLauncher
         #region Small buttons
         private static Button SmallSocialButton(string text)
         {
-            var button = new Button
+            return new Button
             {
                 Content = text,
                 Height = 26,
@@ -1421,8 +1418,6 @@ namespace WoWLauncher
                 FontSize = 10,
                 FontWeight = System.Windows.FontWeights.Bold
             };
-
-            return button;
         }
 
         private void TopMenuButton_Click(object sender, RoutedEventArgs e)
